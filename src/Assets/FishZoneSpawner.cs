@@ -749,7 +749,7 @@ public sealed class FishZoneSpawner : MonoBehaviour
         foreach (Fish other in group)
         {
             if (other == fish || !other.IsSpawned ||
-                other.State != Fish.FishState.Swimming ||
+                other.State != Fish.FishState.Idle ||
                 other.Definition != profile || other.Behaviour == null ||
                 fish.Behaviour == null ||
                 other.Behaviour.SchoolGroupId != fish.Behaviour.SchoolGroupId)
@@ -797,7 +797,7 @@ public sealed class FishZoneSpawner : MonoBehaviour
 
     public void NotifyDisturbance(Fish source, float amount)
     {
-        if (source == null || source.Definition == null || source.Definition.SchoolStyle == SchoolBehaviourStyle.Solitary)
+        if (source == null || source.Definition == null || source.Definition.SchoolStyle == FishSchoolStyle.Solitary)
             return;
         float radius = source.Definition.AlarmPropagationRadius;
         foreach (Fish other in ActiveFish)
@@ -834,7 +834,7 @@ public sealed class FishZoneSpawner : MonoBehaviour
         foreach (Fish candidate in ActiveFish.ToArray())
         {
             if (candidate == null || candidate == source || !candidate.IsSpawned ||
-                candidate.State != Fish.FishState.Swimming || candidate.Behaviour == null)
+                candidate.State != Fish.FishState.Idle || candidate.Behaviour == null)
                 continue;
             if (Vector2.Distance(sourcePosition, candidate.PatrolPosition) > radius)
                 continue;

@@ -43,6 +43,7 @@ namespace UnityEngine
         /// <summary>Host: forget every object, scene and clock value (one fresh run).</summary>
         public static void Reset()
         {
+            foreach (GameObject go in objects) { go.destroyed = true; foreach (Component c in go.components) c.destroyed = true; }
             objects.Clear(); live.Clear(); ordered = null; awoken.Clear(); startPending.Clear();
             destroyQueue.Clear(); timedDestroys.Clear(); scenes.Clear(); sceneOrder.Clear(); scenePaths.Clear();
             pendingLoad = null; building = false; ActiveSceneHandle = 0; nextSceneHandle = 1;
@@ -61,12 +62,13 @@ namespace UnityEngine
         /// <summary>Host: run the RuntimeInitializeOnLoadMethod methods of the given assemblies, then load the first scene.</summary>
         public static void Start(string firstScene, params Assembly[] game)
         {
-            foreach (Assembly asm in game)
-                foreach (Type t in asm.GetTypes())
-                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)) && m.GetParameters().Length == 0)
-                            m.Invoke(null, null);
+            var methods = game.SelectMany(a => a.GetTypes())
+                .SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                .Select(m => (method: m, attribute: m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>()))
+                .Where(x => x.attribute != null && x.method.GetParameters().Length == 0).ToList();
+            foreach (var x in methods.Where(x => x.attribute.loadType != RuntimeInitializeLoadType.AfterSceneLoad)) x.method.Invoke(null, null);
             LoadNow(firstScene);
+            foreach (var x in methods.Where(x => x.attribute.loadType == RuntimeInitializeLoadType.AfterSceneLoad)) x.method.Invoke(null, null);
         }
 
         /// <summary>Host: mark an object built by a scene builder as a prefab asset (no messages, not found, cloned by Instantiate).</summary>

@@ -70,7 +70,7 @@ public sealed class FishingCastAudio : MonoBehaviour
             return;
 
         if (Cast == null || !Cast.isActiveAndEnabled || Cast.IsRecalling ||
-            Cast.State == FishingCastState.Idle ||
+            Cast.State == FishingCastController.CastState.Ready ||
             Source == null || Source.clip == null)
         {
             CancelPending();

@@ -31,7 +31,7 @@ namespace Fishing.Shop
         }
 
         public void Display(string title, string detail, string badge, Sprite icon, int glyph, bool selected,
-            bool selectable, bool quantityControls, bool canAdd, bool canRemove)
+            bool selectable, bool quantityControls = false, bool canAdd = false, bool canRemove = false)
         {
             gameObject.SetActive(true);
             Title.text = title;

@@ -40,7 +40,7 @@ public sealed class FishingEndDeparture : MonoBehaviour
     // 等待玩家或回收中、镜头未锁定且跟随船、船在镜头视野内时，才算清晰的玩家镜头。
     public bool IsPlayerView =>
         Cast != null && Cast.isActiveAndEnabled && !Cast.IsSessionEnded &&
-        (Cast.State == FishingCastController.CastState.WaitingForPlayer || Cast.IsRecalling) &&
+        (Cast.State == FishingCastController.CastState.Ready || Cast.IsRecalling) &&
         CameraFollow != null && CameraFollow.isActiveAndEnabled && !CameraFollow.IsLockedInPlace &&
         !CameraFollow.HasQteFocus && (!CameraFollow.IsFollowing || CameraFollow.Target == Cast.transform) &&
         (Cast.State != FishingCastController.CastState.ReturningToPlayer ||
@@ -51,7 +51,7 @@ public sealed class FishingEndDeparture : MonoBehaviour
         position.z > 0f && position.x >= 0f && position.x <= 1f && position.y >= 0f && position.y <= 1f;
 
     public bool CanBeginDeparture =>
-        isActiveAndEnabled && !HasDeparted && IsPlayerView && Cast.State == FishingCastController.CastState.WaitingForPlayer &&
+        isActiveAndEnabled && !HasDeparted && IsPlayerView && Cast.State == FishingCastController.CastState.Ready &&
         !Cast.IsCatchSummaryOpen && !Cast.IsFishGuideOpen && PropellerAnimator != null && PropellerAnimator.runtimeAnimatorController != null &&
         PropellerParticles != null;
 

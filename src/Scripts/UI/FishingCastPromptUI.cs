@@ -68,11 +68,11 @@ public sealed class FishingCastPromptUI : MonoBehaviour
             Canvas == null || WorldAnchor == null)
             return false;
         FishingCastController.CastState s = Cast.State;
-        return s == FishingCastController.CastState.WaitingForPlayer ||
-               s == FishingCastController.CastState.Casting ||
+        return s == FishingCastController.CastState.Ready ||
+               s == FishingCastController.CastState.RaisingRod || s == FishingCastController.CastState.RodRaised || s == FishingCastController.CastState.Animating ||
                s == FishingCastController.CastState.ReturningToPlayer ||
-               s == FishingCastController.CastState.WaitingForBite ||
-               s == FishingCastController.CastState.QteActive;
+               Cast.IsUnderwater ||
+               Cast.QteInputLocked;
     }
 
     private bool PositionAtAnchor()

@@ -13,7 +13,7 @@ public sealed class Scene2BackpackInteraction : MonoBehaviour
     public FishingCastController Cast;
     public FishingFishGuideUI FishGuide;
     public bool IsOpen { get; private set; }
-    public bool CanOpen { get { return isActiveAndEnabled && !GameSceneFlow.IsLoading && !GameFrontEnd.IsMenuOpen && Cast != null && Cast.isActiveAndEnabled && !Cast.IsSessionEnded && !Cast.IsCatchSummaryOpen && !Cast.IsFishGuideOpen && !Cast.IsRecalling && (Cast.State == FishingCastController.CastState.Cast || Cast.IsUnderwater) && (FishGuide == null || !FishGuide.IsOpen); } }
+    public bool CanOpen { get { return isActiveAndEnabled && !GameSceneFlow.IsLoading && !GameFrontEnd.IsMenuOpen && Cast != null && Cast.isActiveAndEnabled && !Cast.IsSessionEnded && !Cast.IsCatchSummaryOpen && !Cast.IsFishGuideOpen && !Cast.IsRecalling && (Cast.State == FishingCastController.CastState.Ready || Cast.IsUnderwater) && (FishGuide == null || !FishGuide.IsOpen); } }
 
     private float previousTimeScale;
     private bool previousAudioPause;

@@ -1,5 +1,4 @@
 using System;
-using Fishing.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
