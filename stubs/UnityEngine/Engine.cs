@@ -25,6 +25,9 @@ namespace UnityEngine
         static int nextSceneHandle = 1;
         static bool building;
         static string pendingLoad;
+        static float loadReadyAt;
+        /// <summary>How long an asynchronous scene load takes, in unscaled seconds.</summary>
+        public const float LoadSeconds = 0.25f;
         internal static int ActiveSceneHandle;
         internal static int NewObjectScene => building ? buildHandle : ActiveSceneHandle;
         static int buildHandle;
@@ -266,7 +269,7 @@ namespace UnityEngine
                 destroyQueue.Clear();
                 foreach (Object o in batch) if (o) DestroyNow(o);
             }
-            if (pendingLoad != null) { string path = pendingLoad; pendingLoad = null; LoadNow(path); }
+            if (pendingLoad != null && Time.unscaledTime >= loadReadyAt) { string path = pendingLoad; pendingLoad = null; LoadNow(path); }
         }
 
         internal static void DestroyNow(Object o)
@@ -306,6 +309,7 @@ namespace UnityEngine
         {
             if (!HasScene(path)) { Debug.LogError("Scene '" + path + "' couldn't be loaded because it has not been added to the build settings."); return null; }
             pendingLoad = path;
+            loadReadyAt = Time.unscaledTime + LoadSeconds;
             return new AsyncOperation();
         }
 
@@ -323,7 +327,6 @@ namespace UnityEngine
             ActiveSceneHandle = handle;
             foreach (Component c in Order(live.Where(c => !c.destroyed && c.gameObject.scene.handle.value == handle && !c.gameObject.IsAsset).ToArray()))
                 if (c.gameObject.activeInHierarchy) Wake(c);
-            Write(LogType.Log, "[scene] " + path);
             SceneManager.RaiseLoaded(SceneManager.GetActiveScene());
         }
 
