@@ -104,7 +104,7 @@ namespace Play
             foreach (var graphic in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Graphic>(FindObjectsSortMode.None))
             {
                 string text = graphic is TMP_Text tmp ? tmp.text : graphic is UnityEngine.UI.Text ui ? ui.text : null;
-                if (string.IsNullOrWhiteSpace(text) || !graphic.isActiveAndEnabled || graphic.color.a <= 0f || Hidden(graphic.transform)) continue;
+                if (string.IsNullOrWhiteSpace(text) || !graphic.isActiveAndEnabled || graphic.color.a <= 0f || Hidden(graphic.transform) || Clipped(graphic)) continue;
                 Vector2 p = ScreenPosition(graphic);
                 lines.Add((p.y, p.x, text.Replace("\n", " / ")));
             }
@@ -118,6 +118,21 @@ namespace Play
         {
             for (; t != null; t = t.parent)
                 foreach (CanvasGroup g in t.GetComponents<CanvasGroup>()) if (g.enabled && g.alpha <= 0f) return true;
+            return false;
+        }
+
+        // Outside the rect of a RectMask2D above it (a scroll view's viewport).
+        static bool Clipped(UnityEngine.UI.Graphic graphic)
+        {
+            var corners = new Vector3[4];
+            graphic.rectTransform.GetWorldCorners(corners);
+            Vector3 mid = (corners[0] + corners[2]) * 0.5f;
+            for (Transform t = graphic.transform.parent; t != null; t = t.parent)
+                if (t.GetComponent<UnityEngine.UI.RectMask2D>() != null && t is RectTransform mask)
+                {
+                    Vector2 local = mask.InverseTransformPoint(mid);
+                    if (!mask.rect.Contains(local)) return true;
+                }
             return false;
         }
 

@@ -17,6 +17,7 @@ namespace Play
 
         public static void Register()
         {
+            catalog = null; config = null;
             Engine.RegisterScene(Cover, BuildCover);
             Engine.RegisterScene(Harbour, BuildHarbour);
             Engine.RegisterScene(Fishing, BuildFishing);
@@ -38,6 +39,48 @@ namespace Play
         }
 
         public static Sprite Blank(string name, int width, int height, float pixelsPerUnit = 100f) => new Sprite(name, width, height, pixelsPerUnit);
+
+        /// <summary>Sets a serialized field, private ones too, as a scene file does.</summary>
+        static T Set<T>(T target, string field, object value) where T : Object
+        {
+            for (System.Type type = target.GetType(); type != null; type = type.BaseType)
+            {
+                var info = type.GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+                if (info != null) { info.SetValue(target, value); return target; }
+            }
+            throw new System.ArgumentException(target.GetType().Name + " has no field " + field);
+        }
+
+        static GameObject Node(string name, Transform parent, Vector3 localPosition)
+        {
+            var go = new GameObject(name);
+            if (parent != null) go.transform.SetParent(parent, false);
+            go.transform.localPosition = localPosition;
+            return go;
+        }
+
+        static SpriteRenderer Sprite(string name, Transform parent, Vector3 localPosition, int width, int height, int order = 0)
+        {
+            var renderer = Node(name, parent, localPosition).AddComponent<SpriteRenderer>();
+            renderer.sprite = Blank(name, width, height);
+            renderer.sortingOrder = order;
+            return renderer;
+        }
+
+        static BoxCollider2D Box(GameObject go, Vector2 size, bool trigger = false)
+        {
+            var box = go.AddComponent<BoxCollider2D>();
+            box.size = size;
+            box.isTrigger = trigger;
+            return box;
+        }
+
+        static Animator Animated(GameObject go, RuntimeAnimatorController controller)
+        {
+            var animator = go.AddComponent<Animator>();
+            animator.runtimeAnimatorController = controller;
+            return animator;
+        }
 
         static Camera MainCamera(Vector3 position, float size)
         {
@@ -80,13 +123,6 @@ namespace Play
             cover.StartButton = GameMenuUI.Button(canvas.transform, "StartButton", "开始游戏", settings, new Vector2(0f, -20f), new Vector2(420f, 90f));
             cover.SaveButton = GameMenuUI.Button(canvas.transform, "SaveButton", "选择存档", settings, new Vector2(0f, -130f), new Vector2(420f, 90f));
             cover.SelectedSaveText = GameMenuUI.Text(canvas.transform, "SelectedSaveText", "", settings, 30f, new Vector2(0f, -230f), new Vector2(900f, 56f));
-        }
-
-        static void BuildHarbour()
-        {
-            MainCamera(new Vector3(0f, 0f, -10f), 5f);
-            Events();
-            Flow(GameSceneFlow.TransitionTrigger.ShipLeavingHarbour);
         }
 
         static void BuildFishing()

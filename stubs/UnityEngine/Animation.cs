@@ -15,10 +15,41 @@ namespace UnityEngine
         public float length { get; set; }
     }
 
+    /// <summary>The states and parameters an animator plays. The host gives them (AddState, AddParameter).</summary>
     public class RuntimeAnimatorController : Object
     {
-        internal readonly List<AnimationClip> clips = new List<AnimationClip>();
-        public AnimationClip[] animationClips => clips.ToArray();
+        internal sealed class State
+        {
+            public string FullPath, Next;
+            public int Layer;
+            public AnimationClip Clip;
+            public bool Loop;
+            public AnimationEvent[] Events;
+        }
+
+        internal readonly List<State> states = new List<State>();
+        internal readonly List<string> layers = new List<string> { "Base Layer" };
+        internal readonly List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
+        public AnimationClip[] animationClips => states.Select(s => s.Clip).ToArray();
+
+        /// <summary>Host: a state by full path ("Layer.state", the layer made on first use), its clip length,
+        /// whether it loops, the state that follows when a non-looping clip ends, and its animation events.</summary>
+        public RuntimeAnimatorController AddState(string fullPath, float length, bool loop = false, string next = null, params AnimationEvent[] events)
+        {
+            int dot = fullPath.IndexOf('.');
+            string layer = dot > 0 ? fullPath.Substring(0, dot) : "Base Layer";
+            if (!layers.Contains(layer)) layers.Add(layer);
+            var clip = new AnimationClip { name = fullPath.Substring(fullPath.LastIndexOf('.') + 1), length = length };
+            states.Add(new State { FullPath = dot > 0 ? fullPath : "Base Layer." + fullPath, Layer = layers.IndexOf(layer), Clip = clip, Loop = loop, Next = next, Events = events ?? new AnimationEvent[0] });
+            return this;
+        }
+
+        /// <summary>Host: declare a controller parameter.</summary>
+        public RuntimeAnimatorController AddParameter(string parameterName, AnimatorControllerParameterType type)
+        {
+            parameters.Add(new AnimatorControllerParameter { name = parameterName, type = type });
+            return this;
+        }
     }
 
     /// <summary>An event in a state's clip: at time (seconds) the animator's object receives functionName.</summary>
@@ -42,34 +73,24 @@ namespace UnityEngine
         public float normalizedTime { get; internal set; }
         public float length { get; internal set; }
         public bool loop { get; internal set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == fullPathHash || Animator.StringToHash(name) == shortNameHash;
     }
 
     public class Animator : Behaviour
     {
-        sealed class State
-        {
-            public string FullPath, Next;
-            public AnimationClip Clip;
-            public bool Loop;
-            public AnimationEvent[] Events;
-        }
+        sealed class Playing { public RuntimeAnimatorController.State State; public float Seconds; }
 
-        readonly List<State> states = new List<State>();
-        readonly List<string> layers = new List<string> { "Base Layer" };
+        RuntimeAnimatorController controller;
+        readonly Dictionary<int, Playing> layers = new Dictionary<int, Playing>();
         readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
-        readonly List<AnimatorControllerParameter> parameterList = new List<AnimatorControllerParameter>();
         readonly Dictionary<int, float> floats = new Dictionary<int, float>();
         readonly HashSet<int> triggers = new HashSet<int>();
-        State current;
-        float seconds;
 
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public AnimatorControllerParameter[] parameters => parameterList.ToArray();
+        public RuntimeAnimatorController runtimeAnimatorController { get => controller; set { controller = value; Rebind(); } }
+        public AnimatorControllerParameter[] parameters => controller != null ? controller.parameters.ToArray() : new AnimatorControllerParameter[0];
 
         public static int StringToHash(string name)
         {
@@ -81,46 +102,39 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Host: give the controller a state (full path such as "Base Layer.idle"); the first one is the default.</summary>
-        public void AddState(string fullPath, float length, bool loop = false, string next = null, params AnimationEvent[] events)
-        {
-            runtimeAnimatorController ??= new RuntimeAnimatorController { name = name };
-            var clip = new AnimationClip { name = fullPath.Substring(fullPath.LastIndexOf('.') + 1), length = length };
-            runtimeAnimatorController.clips.Add(clip);
-            states.Add(new State { FullPath = fullPath, Clip = clip, Loop = loop, Next = next, Events = events ?? new AnimationEvent[0] });
-            if (current == null) current = states[0];
-        }
-        /// <summary>Host: declare a controller parameter.</summary>
-        public void AddParameter(string parameterName, AnimatorControllerParameterType type) => parameterList.Add(new AnimatorControllerParameter { name = parameterName, type = type });
-
-        State Lookup(int hash) => states.FirstOrDefault(s => StringToHash(s.FullPath) == hash || StringToHash(s.Clip.name) == hash);
-        public bool HasState(int layerIndex, int stateID) => Lookup(stateID) != null;
+        RuntimeAnimatorController.State Lookup(int hash) => controller?.states.FirstOrDefault(s => StringToHash(s.FullPath) == hash || StringToHash(s.Clip.name) == hash);
+        public bool HasState(int layerIndex, int stateID) => Lookup(stateID) is RuntimeAnimatorController.State s && s.Layer == layerIndex;
         public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
-            State s = Lookup(stateNameHash);
+            var s = Lookup(stateNameHash);
             if (s == null) { Debug.LogWarning("Animator.GotoState: State could not be found", this); return; }
-            if (s == current && float.IsNegativeInfinity(normalizedTime)) return;
-            current = s;
-            seconds = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * s.Clip.length;
+            layers.TryGetValue(s.Layer, out Playing current);
+            if (current != null && current.State == s && float.IsNegativeInfinity(normalizedTime)) return;
+            layers[s.Layer] = new Playing { State = s, Seconds = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * s.Clip.length };
         }
-        public void Rebind() { current = states.FirstOrDefault(); seconds = 0f; triggers.Clear(); }
+        void OnEnable() { if (layers.Count == 0) Rebind(); }
+        public void Rebind()
+        {
+            layers.Clear(); triggers.Clear();
+            if (controller == null) return;
+            foreach (var s in controller.states) if (!layers.ContainsKey(s.Layer)) layers[s.Layer] = new Playing { State = s };
+        }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
-            if (current == null) return new AnimatorStateInfo();
-            float len = Math.Max(current.Clip.length, 1e-4f);
+            if (!layers.TryGetValue(layerIndex, out Playing p)) return new AnimatorStateInfo();
             return new AnimatorStateInfo
             {
-                fullPathHash = StringToHash(current.FullPath),
-                shortNameHash = StringToHash(current.Clip.name),
-                normalizedTime = seconds / len,
-                length = current.Clip.length,
-                loop = current.Loop,
+                fullPathHash = StringToHash(p.State.FullPath),
+                shortNameHash = StringToHash(p.State.Clip.name),
+                normalizedTime = p.Seconds / Math.Max(p.State.Clip.length, 1e-4f),
+                length = p.State.Clip.length,
+                loop = p.State.Loop,
             };
         }
 
-        public int GetLayerIndex(string layerName) => layers.IndexOf(layerName);
+        public int GetLayerIndex(string layerName) => controller != null ? controller.layers.IndexOf(layerName) : -1;
         public void SetLayerWeight(int layerIndex, float weight) => layerWeights[layerIndex] = weight;
         public void SetFloat(string parameterName, float value) => floats[StringToHash(parameterName)] = value;
         public void SetFloat(int id, float value) => floats[id] = value;
@@ -130,34 +144,36 @@ namespace UnityEngine
 
         public void Update(float deltaTime)
         {
-            if (current == null) return;
-            State s = current;
-            float len = Math.Max(s.Clip.length, 1e-4f);
-            float before = seconds;
-            seconds += deltaTime * speed;
-            foreach (AnimationEvent e in s.Events)
+            foreach (int layer in layers.Keys.ToArray())
             {
-                // An event fires once each time the clip's time passes it (each loop for looping states).
-                for (float cycle = (float)Math.Floor(before / len); cycle * len <= seconds; cycle++)
+                Playing p = layers[layer];
+                var s = p.State;
+                float len = Math.Max(s.Clip.length, 1e-4f);
+                float before = p.Seconds;
+                p.Seconds += deltaTime * speed;
+                foreach (AnimationEvent e in s.Events)
                 {
-                    float at = cycle * len + e.time;
-                    if (!s.Loop && cycle > 0) break;
-                    if (at > before && at <= seconds) SendMessage(e.functionName, null, SendMessageOptions.DontRequireReceiver);
+                    // An event fires each time the clip's time passes it (each loop for looping states).
+                    for (float cycle = (float)Math.Floor(before / len); cycle * len <= p.Seconds && (s.Loop || cycle == 0); cycle++)
+                    {
+                        float at = cycle * len + e.time;
+                        if (at > before && at <= p.Seconds) SendMessage(e.functionName, null, SendMessageOptions.DontRequireReceiver);
+                    }
+                    if (!layers.TryGetValue(layer, out var now) || now != p) break;
                 }
-                if (current != s) return;
-            }
-            if (!s.Loop && s.Next != null && seconds >= len)
-            {
-                float over = seconds - len;
-                Play(StringToHash(s.Next), 0, 0f);
-                seconds = over;
+                if (layers.TryGetValue(layer, out var still) && still == p && !s.Loop && s.Next != null && p.Seconds >= len)
+                {
+                    float over = p.Seconds - len;
+                    Play(StringToHash(s.Next), layer, 0f);
+                    layers[layer].Seconds = over;
+                }
             }
         }
 
         internal static void UpdateAll()
         {
             foreach (Animator a in FindObjectsByType<Animator>(FindObjectsSortMode.None))
-                if (a.isActiveAndEnabled) a.Update(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
+                if (a.isActiveAndEnabled && a.controller != null) a.Update(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
         }
     }
 

@@ -269,8 +269,10 @@ namespace UnityEngine
         public int value => mask;
         public static implicit operator LayerMask(int m) => new LayerMask { mask = m };
         public static implicit operator int(LayerMask m) => m.mask;
-        static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
-        public static int NameToLayer(string name) => Array.IndexOf(names, name);
+        static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "" };
+        public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(names, name);
+        /// <summary>Host: name a user layer, as a project's tag and layer settings do.</summary>
+        public static void Define(int layer, string name) => names[layer] = name;
     }
 
     public static class Mathf

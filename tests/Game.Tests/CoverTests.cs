@@ -95,8 +95,7 @@ namespace Game.Tests
             Assert.Equal(0.5f, Time.timeScale);
             Assert.False(AudioListener.pause);
 
-            Engine.Reset();
-            Start();
+            Restart();
             Assert.Equal(0.9f, GamePreferences.Current.Master, 3);
             Assert.Equal(0.8f, GamePreferences.Current.Music, 3);
             Assert.Equal(0.9f, GamePreferences.Current.Effects, 3);
