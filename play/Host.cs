@@ -52,16 +52,21 @@ namespace Play
 
         public void Wait(float seconds) => Step(Math.Max(1, (int)Math.Round(seconds / FrameTime)));
 
-        public void Press(Key key)
+        public void Press(params Key[] keys)
         {
-            Keyboard.current.SetKey(key, true); Step(1);
-            Keyboard.current.SetKey(key, false); Step(1);
+            foreach (Key key in keys) Keyboard.current.SetKey(key, true);
+            Step(1);
+            foreach (Key key in keys) Keyboard.current.SetKey(key, false);
+            Step(1);
         }
 
-        public void Hold(Key key, float seconds)
+        public void Hold(Key key, float seconds) => Hold(new[] { key }, seconds);
+        public void Hold(Key[] keys, float seconds)
         {
-            Keyboard.current.SetKey(key, true); Wait(seconds);
-            Keyboard.current.SetKey(key, false); Step(1);
+            foreach (Key key in keys) Keyboard.current.SetKey(key, true);
+            Wait(seconds);
+            foreach (Key key in keys) Keyboard.current.SetKey(key, false);
+            Step(1);
         }
 
         public void Click(string name, PointerEventData.InputButton button = PointerEventData.InputButton.Left) { EventSystem.Click(Find(name), button); Step(1); }
@@ -104,6 +109,8 @@ namespace Play
             foreach (var graphic in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Graphic>(FindObjectsSortMode.None))
             {
                 string text = graphic is TMP_Text tmp ? tmp.text : graphic is UnityEngine.UI.Text ui ? ui.text : null;
+                if (graphic is TMP_Text withSprites && withSprites.spriteAsset != null && text != null)
+                    text = System.Text.RegularExpressions.Regex.Replace(text, "<sprite=\\d+>", "[" + withSprites.spriteAsset.name + "]");
                 if (string.IsNullOrWhiteSpace(text) || !graphic.isActiveAndEnabled || graphic.color.a <= 0f || Hidden(graphic.transform) || Clipped(graphic)) continue;
                 Vector2 p = ScreenPosition(graphic);
                 lines.Add((p.y, p.x, text.Replace("\n", " / ")));
@@ -167,6 +174,9 @@ namespace Play
             }
         }
 
+        // Keys pressed together are joined by '+', as in "w+right".
+        static Key[] ParseKeys(string names) => names.Split('+').Select(ParseKey).ToArray();
+
         static float Seconds(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
         /// <summary>Runs one command line.</summary>
@@ -178,8 +188,8 @@ namespace Play
             switch (words[0])
             {
                 case "wait": Wait(Seconds(arg)); break;
-                case "press": Press(ParseKey(arg)); break;
-                case "hold": Hold(ParseKey(arg), Seconds(words[2])); break;
+                case "press": Press(ParseKeys(arg)); break;
+                case "hold": Hold(ParseKeys(arg), Seconds(words[2])); break;
                 case "click": Click(arg); break;
                 case "rclick": Click(arg, PointerEventData.InputButton.Right); break;
                 case "hover": Hover(arg); break;
