@@ -125,18 +125,5 @@ namespace Play
             cover.SelectedSaveText = GameMenuUI.Text(canvas.transform, "SelectedSaveText", "", settings, 30f, new Vector2(0f, -230f), new Vector2(900f, 56f));
         }
 
-        static void BuildArrival()
-        {
-            MainCamera(new Vector3(0f, 0f, -10f), 5f);
-            Events();
-            Flow(GameSceneFlow.TransitionTrigger.ShipDocked);
-        }
-
-        static void BuildShop()
-        {
-            MainCamera(new Vector3(0f, 0f, -10f), 5f);
-            Events();
-            Flow(GameSceneFlow.TransitionTrigger.NextTradingDay);
-        }
     }
 }
