@@ -23,6 +23,7 @@ namespace Play
             Engine.RegisterScene(Fishing, BuildFishing);
             Engine.RegisterScene(Arrival, BuildArrival);
             Engine.RegisterScene(Shop, BuildShop);
+            Engine.RegisterScene(ShopPreview, BuildShopPreview);
         }
 
         /// <summary>The front-end settings asset with blank placeholder art.</summary>
