@@ -161,7 +161,6 @@ namespace Play
                 case "space": return Key.Space;
                 case "esc": case "escape": return Key.Escape;
                 case "tab": return Key.Tab;
-                case "enter": return Key.Enter;
                 case "a": return Key.A;
                 case "d": return Key.D;
                 case "s": return Key.S;

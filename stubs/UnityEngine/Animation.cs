@@ -69,9 +69,8 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; internal set; }
-        public int shortNameHash { get; internal set; }
+        internal int shortNameHash { get; set; }
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
         public bool loop { get; internal set; }
     }
 
@@ -129,7 +128,6 @@ namespace UnityEngine
                 fullPathHash = StringToHash(p.State.FullPath),
                 shortNameHash = StringToHash(p.State.Clip.name),
                 normalizedTime = p.Seconds / Math.Max(p.State.Clip.length, 1e-4f),
-                length = p.State.Clip.length,
                 loop = p.State.Loop,
             };
         }

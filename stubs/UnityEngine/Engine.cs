@@ -59,7 +59,6 @@ namespace UnityEngine
         /// <summary>Host: register a scene path (in build order) with the code that builds it.</summary>
         public static void RegisterScene(string path, Action build) { if (!scenes.ContainsKey(path)) sceneOrder.Add(path); scenes[path] = build; }
         internal static bool HasScene(string path) => path != null && scenes.ContainsKey(path);
-        internal static int BuildIndex(string path) => sceneOrder.IndexOf(path);
         internal static string ScenePath(int handle) => scenePaths.TryGetValue(handle, out var p) ? p : "";
 
         /// <summary>Host: run the RuntimeInitializeOnLoadMethod methods of the given assemblies, then load the first scene.</summary>
@@ -516,8 +515,6 @@ namespace UnityEngine
     public static class Debug
     {
         static string Text(object message, Object context) => message?.ToString() ?? "Null";
-        public static void Log(object message) => Engine.Write(LogType.Log, Text(message, null));
-        public static void Log(object message, Object context) => Engine.Write(LogType.Log, Text(message, context));
         public static void LogWarning(object message) => Engine.Write(LogType.Warning, Text(message, null));
         public static void LogWarning(object message, Object context) => Engine.Write(LogType.Warning, Text(message, context));
         public static void LogError(object message) => Engine.Write(LogType.Error, Text(message, null));

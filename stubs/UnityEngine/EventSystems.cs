@@ -33,12 +33,10 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
         public int pointerId { get; set; } = -1;
         public bool eligibleForClick { get; set; }
         public bool useDragThreshold { get; set; } = true;
         public Camera pressEventCamera { get; set; }
-        public GameObject pointerDrag { get; set; }
     }
 
     public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, UpdateSelected, Select, Deselect, Move, InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel }
@@ -110,7 +108,7 @@ namespace UnityEngine.EventSystems
         {
             GameObject target = Handler<T>(go);
             if (target == null) return null;
-            foreach (T h in target.GetComponents<T>())
+            foreach (T h in target.transform.GetComponents<T>())
                 if (!(h is Behaviour b) || b.isActiveAndEnabled) call(h);
             return target;
         }
@@ -124,10 +122,10 @@ namespace UnityEngine.EventSystems
             var newChain = Chain(go).ToList();
             PointerEventData data = go != null ? Data(go, PointerEventData.InputButton.Left) : new PointerEventData(current);
             foreach (GameObject g in oldChain.Where(g => !newChain.Contains(g)))
-                foreach (IPointerExitHandler h in g.GetComponents<IPointerExitHandler>()) if (!(h is Behaviour b) || b.isActiveAndEnabled) h.OnPointerExit(data);
+                foreach (IPointerExitHandler h in g.transform.GetComponents<IPointerExitHandler>()) if (!(h is Behaviour b) || b.isActiveAndEnabled) h.OnPointerExit(data);
             foreach (GameObject g in Enumerable.Reverse(newChain.Where(g => !oldChain.Contains(g)).ToList()))
                 if (g.activeInHierarchy)
-                    foreach (IPointerEnterHandler h in g.GetComponents<IPointerEnterHandler>()) if (!(h is Behaviour b) || b.isActiveAndEnabled) h.OnPointerEnter(data);
+                    foreach (IPointerEnterHandler h in g.transform.GetComponents<IPointerEnterHandler>()) if (!(h is Behaviour b) || b.isActiveAndEnabled) h.OnPointerEnter(data);
             hovered = go;
         }
 
@@ -152,14 +150,12 @@ namespace UnityEngine.EventSystems
             GameObject pressed = Execute<IPointerDownHandler>(source, h => h.OnPointerDown(data));
             GameObject dragged = Execute<IInitializePotentialDragHandler>(source, h => h.OnInitializePotentialDrag(data));
             GameObject dragTarget = Handler<IDragHandler>(source);
-            data.pointerDrag = dragTarget;
             data.eligibleForClick = false;
             if (dragTarget != null) Execute<IBeginDragHandler>(dragTarget, h => h.OnBeginDrag(data));
             const int steps = 4;
             for (int i = 1; i <= steps; i++)
             {
                 Vector2 p = Vector2.Lerp(from, to, i / (float)steps);
-                data.delta = p - data.position;
                 data.position = p;
                 if (dragTarget != null) Execute<IDragHandler>(dragTarget, h => h.OnDrag(data));
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, Space, Enter, Tab, Escape, A, D, S, W, LeftArrow, RightArrow, UpArrow, DownArrow }
+    public enum Key { None, Space, Tab, Escape, A, D, S, W, LeftArrow, RightArrow, UpArrow, DownArrow }
 
     public sealed class Keyboard
     {

@@ -31,7 +31,7 @@ namespace UnityEngine
             return (T)o;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
+        internal static void FromJsonOverwrite(string json, object objectToOverwrite)
         {
             using JsonDocument doc = JsonDocument.Parse(json);
             ReadObject(doc.RootElement, objectToOverwrite);

@@ -31,7 +31,6 @@ namespace UnityEngine
     public struct ColliderDistance2D
     {
         public float distance { get; set; }
-        public bool isOverlapped => distance < 0f;
     }
 
     public struct ContactFilter2D
@@ -46,7 +45,6 @@ namespace UnityEngine
         public Collider2D collider { get; set; }
         public float distance { get; set; }
         public Vector2 normal { get; set; }
-        public Vector2 point { get; set; }
     }
 
     public abstract class Collider2D : Behaviour
@@ -89,9 +87,8 @@ namespace UnityEngine
     public sealed class PolygonCollider2D : Collider2D
     {
         List<Vector2[]> paths = new List<Vector2[]> { new[] { new Vector2(-0.5f, -0.5f), new Vector2(0.5f, -0.5f), new Vector2(0.5f, 0.5f), new Vector2(-0.5f, 0.5f) } };
-        public int pathCount { get => paths.Count; set { while (paths.Count < value) paths.Add(new Vector2[0]); if (paths.Count > value) paths.RemoveRange(value, paths.Count - value); } }
+        public int pathCount => paths.Count;
         public Vector2[] GetPath(int index) => (Vector2[])paths[index].Clone();
-        public void SetPath(int index, Vector2[] points) { pathCount = Math.Max(pathCount, index + 1); paths[index] = (Vector2[])points.Clone(); }
         internal override Bounds LocalShape
         {
             get
@@ -214,7 +211,7 @@ namespace UnityEngine
                 Bounds b = c.bounds;
                 b.Expand(radius * 2f);
                 if (RayBox(origin, direction, distance, b, out float t, out Vector2 normal))
-                    hits.Add(new RaycastHit2D { collider = c, distance = t, normal = normal, point = origin + direction * t - normal * radius });
+                    hits.Add(new RaycastHit2D { collider = c, distance = t, normal = normal });
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             int n = Math.Min(hits.Count, results.Length);

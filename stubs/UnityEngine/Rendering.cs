@@ -19,7 +19,7 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
         float? aspectValue;
         public float aspect { get => aspectValue ?? (float)Screen.width / Screen.height; set => aspectValue = value; }
-        public int pixelWidth => Screen.width;
+        internal int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.isActiveAndEnabled);
 
@@ -93,7 +93,7 @@ namespace UnityEngine
         }
         public Rect rect { get; }
         public Texture2D texture { get; }
-        public float pixelsPerUnit { get; }
+        internal float pixelsPerUnit { get; }
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
     }
 

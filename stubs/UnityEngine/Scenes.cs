@@ -25,7 +25,6 @@ namespace UnityEngine.SceneManagement
         public bool IsValid() => id != 0 && id != AssetHandle;
         public string path => id == DontDestroyHandle ? "" : Engine.ScenePath(id);
         public string name => id == DontDestroyHandle ? "DontDestroyOnLoad" : System.IO.Path.GetFileNameWithoutExtension(path);
-        public int buildIndex => Engine.BuildIndex(path);
         public static bool operator ==(Scene a, Scene b) => a.id == b.id;
         public static bool operator !=(Scene a, Scene b) => a.id != b.id;
         public override bool Equals(object o) => o is Scene s && s.id == id;

@@ -49,7 +49,6 @@ namespace UnityEngine.UI
 
     public struct ColorBlock
     {
-        public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
@@ -97,7 +96,7 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
+        internal bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public float decelerationRate { get; set; } = 0.135f;

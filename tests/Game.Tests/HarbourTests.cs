@@ -140,7 +140,7 @@ namespace Game.Tests
             Assert.Contains("第 4 天", Screen);
             Assert.Equal("730", Find<PersistentWallet>().Amount.text);
             WalkToTheJumpZone();
-            Assert.Equal("返回商店", Game.Find("PayButton").GetComponentInChildren<TMPro.TMP_Text>().text);
+            Assert.Equal("返回商店", Game.Find("PayButton").transform.GetComponentInChildren<TMPro.TMP_Text>().text);
             Game.Click("PayButton");
             Game.Wait(0.5f);
             Assert.Equal(Scenes.Shop, ActiveScene);
