@@ -177,6 +177,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheWaveSurfaceCarriesGaussianCrestsThatMoveWithTime()
+        {
+            var crest = new WaveSurfaceParameters { GaussianAmplitude = 1f, GaussianSpacing = 48f, GaussianWidth = 4f, GaussianSpeed = 3f, GaussianOffset = 10f };
+            Assert.Equal(1f, WaveSurfaceMath.Displacement(10f, 0f, crest), 4);
+            Assert.Equal(1f, WaveSurfaceMath.Displacement(13f, 1f, crest), 4);
+            Assert.Equal(1f, WaveSurfaceMath.Displacement(58f, 0f, crest), 4);
+            Assert.True(WaveSurfaceMath.Displacement(34f, 0f, crest) < 0.001f);
+            crest.GaussianWidth = 20f;
+            Assert.Equal(Mathf.Exp(-0.5f), WaveSurfaceMath.Displacement(10f + 48f * 0.2f, 0f, crest), 4);
+            crest.GaussianAmplitude = 0f;
+            Assert.Equal(0f, WaveSurfaceMath.Displacement(10f, 0f, crest));
+            var waves = new WaveSurfaceParameters { WaveAmplitude = 0.2f, WaveFrequency = 0.06f, WaveSpeed = 0.8f, NoiseAmplitude = 0.1f, NoiseScale = 0.2f, NoiseSpeed = 0.3f };
+            Assert.Equal(WaveSurfaceMath.Displacement(3.3f, 7f, waves), WaveSurfaceMath.Displacement(3.3f, 7f, waves));
+            Assert.InRange(WaveSurfaceMath.Displacement(3.3f, 7f, waves), -0.3f, 0.3f);
+        }
+
+        [Fact]
         public void FishingRulesEncounterDepthAndOneImportPerVoyage()
         {
             Assert.Equal(FishingEquipment.EncounterMode.AutomaticCatch, FishingEquipment.Classify(5f, 2));
