@@ -183,7 +183,7 @@ namespace Play
             summary.Stats = GameMenuUI.Text(summary.Panel, "Stats", "", settings, 30f, new Vector2(0f, 300f), new Vector2(400f, 50f));
             summary.Scroll = UI.Scroll(summary.Panel, "SummaryScroll", 20, 100, 400, 560, out RectTransform summaryContent);
             summary.Content = summaryContent;
-            summary.EmptyMessage = GameMenuUI.Text(summary.Panel, "EmptyMessage", "0种 · 0条", settings, 26f, Vector2.zero, new Vector2(400f, 50f));
+            summary.EmptyMessage = GameMenuUI.Text(summary.Panel, "EmptyMessage", "", settings, 26f, Vector2.zero, new Vector2(400f, 50f));
 
             Image recallKey = KeyButton(hud.transform, "RecallButton", "收竿", new Vector2(820f, -400f), out CanvasGroup recallVisibility);
             var recall = recallKey.transform.parent.gameObject.AddComponent<FishingRecallButtonUI>();
