@@ -21,20 +21,20 @@ namespace Fishing.Shop
 
     public sealed class Draw21Card
     {
-        public readonly PlayingSuit Suit;
-        public readonly int Rank;
-        public Draw21Card(PlayingSuit suit, int rank) { Suit = suit; Rank = rank; }
-        public int Points { get { return Math.Min(Rank, 10); } }
+        internal readonly PlayingSuit Suit;
+        internal readonly int Rank;
+        internal Draw21Card(PlayingSuit suit, int rank) { Suit = suit; Rank = rank; }
+        internal int Points { get { return Math.Min(Rank, 10); } }
         public int SpriteIndex { get { return (int)Suit * 13 + Rank - 1; } }
-        public bool IsFace { get { return Rank > 10; } }
+        internal bool IsFace { get { return Rank > 10; } }
     }
 
     /// <summary>The 21-point bargaining game: start empty-handed, draw or stand, at most three rounds,
     /// no discards. The deck order depends on the seed alone, so a saved bargain replays from its actions.</summary>
     public sealed class Draw21Session
     {
-        public const int Rounds = 3;
-        public const int ExactBonus = 10;
+        const int Rounds = 3;
+        const int ExactBonus = 10;
         readonly Draw21Modifiers modifiers;
         readonly List<Draw21Card> deck = new List<Draw21Card>();
         readonly List<Draw21Card> hand = new List<Draw21Card>();

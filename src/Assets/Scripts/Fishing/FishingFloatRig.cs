@@ -1,7 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// 鱼线上的浮漂：抛竿锁线时停在竿尖；鱼钩入水后随水面起伏，位于鱼钩正上方；收竿期间由抛竿控制器摆放。
+/// 鱼线上的浮漂：静止时挂在鱼钩上方；抛竿锁线时停在竿尖；鱼钩入水后随水面起伏，位于鱼钩正上方；
+/// 收竿期间由抛竿控制器摆放。
 /// </summary>
 [DefaultExecutionOrder(950)]
 [DisallowMultipleComponent]
@@ -10,23 +11,25 @@ public sealed class FishingFloatRig : MonoBehaviour
     public FishingCastController Cast;
     public Transform RodTip;
 
-    public bool IsCastLineLocked { get; private set; }
-    public bool IsRecalling { get; private set; }
+    private bool castLineLocked;
+    private bool recalling;
 
-    public void BeginCastLineLock() => IsCastLineLocked = true;
-    public void EndCastLineLock() => IsCastLineLocked = false;
-    public void BeginRecall() => IsRecalling = true;
-    public void EndRecall() => IsRecalling = false;
+    public void BeginCastLineLock() => castLineLocked = true;
+    public void EndCastLineLock() => castLineLocked = false;
+    public void BeginRecall() => recalling = true;
+    public void EndRecall() => recalling = false;
 
     public void RefreshPose()
     {
-        if (IsRecalling) return;
-        if (Cast != null && Cast.IsUnderwater && Cast.Hook != null)
-        {
-            float x = Cast.Hook.position.x;
-            transform.position = new Vector3(x, Cast.SampleWaterHeight(x), transform.position.z);
-        }
-        else if (RodTip != null) transform.position = new Vector3(RodTip.position.x, RodTip.position.y, transform.position.z);
+        if (recalling || Cast == null || Cast.Hook == null) return;
+        Vector3 position;
+        if (Cast.IsUnderwater)
+            position = new Vector3(Cast.Hook.position.x, Cast.SampleWaterHeight(Cast.Hook.position.x), 0f);
+        else if (castLineLocked && RodTip != null)
+            position = RodTip.position;
+        else
+            position = Cast.Hook.position;
+        transform.position = new Vector3(position.x, position.y, transform.position.z);
     }
 
     private void LateUpdate() => RefreshPose();

@@ -1,4 +1,3 @@
-using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -26,13 +25,11 @@ public sealed class SceneLoadingScreen : MonoBehaviour
     static SceneLoadingScreen active;
 
     public static bool IsLoading => active != null;
-    public TMP_Text Caption { get; private set; }
-    public TMP_Text Tip { get; private set; }
 
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
     static void ResetStatic() => active = null;
 
-    public static string CaptionFor(string path)
+    static string CaptionFor(string path)
     {
         switch (path)
         {
@@ -74,11 +71,9 @@ public sealed class SceneLoadingScreen : MonoBehaviour
         UnityEngine.UI.Image background = overlay.gameObject.AddComponent<UnityEngine.UI.Image>();
         background.color = new Color(0.06f, 0.09f, 0.13f, 1f);
         background.raycastTarget = true;
-        Caption = GameMenuUI.Text(overlay, "Caption", CaptionFor(path), settings, 56f, new Vector2(0f, 120f), new Vector2(1400f, 90f));
-        Caption.color = Color.white;
+        GameMenuUI.Text(overlay, "Caption", CaptionFor(path), settings, 56f, new Vector2(0f, 120f), new Vector2(1400f, 90f)).color = Color.white;
         GameMenuUI.Text(overlay, "TipTitle", "航行小贴士", settings, 34f, new Vector2(0f, -40f), new Vector2(1200f, 60f)).color = Color.white;
-        Tip = GameMenuUI.Text(overlay, "Tip", Tips[Random.Range(0, Tips.Length)], settings, 30f, new Vector2(0f, -120f), new Vector2(1300f, 110f));
-        Tip.color = Color.white;
+        GameMenuUI.Text(overlay, "Tip", Tips[Random.Range(0, Tips.Length)], settings, 30f, new Vector2(0f, -120f), new Vector2(1300f, 110f)).color = Color.white;
         GameMenuUI.Text(overlay, "Hint", "加载完成后自动进入", settings, 24f, new Vector2(0f, -300f), new Vector2(900f, 50f)).color = Color.white;
         SceneManager.sceneLoaded += Finish;
     }

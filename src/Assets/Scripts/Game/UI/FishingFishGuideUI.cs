@@ -20,7 +20,7 @@ public sealed class FishingFishGuideUI : MonoBehaviour
     private bool previousAudioPause;
 
     public bool IsOpen { get; private set; }
-    public bool CanOpen { get { return isActiveAndEnabled && !GameSceneFlow.IsLoading && !GameFrontEnd.IsMenuOpen && Cast != null && Cast.isActiveAndEnabled && !Cast.IsSessionEnded && !Cast.IsCatchSummaryOpen && !Cast.IsFishGuideOpen && !Cast.IsRecalling; } }
+    private bool CanOpen { get { return isActiveAndEnabled && !GameSceneFlow.IsLoading && !GameFrontEnd.IsMenuOpen && Cast != null && Cast.isActiveAndEnabled && !Cast.IsSessionEnded && !Cast.IsCatchSummaryOpen && !Cast.IsFishGuideOpen && !Cast.IsRecalling; } }
 
     private void OnEnable() { if (GuideButton != null) GuideButton.onClick.AddListener(ToggleGuide); }
     private void Update()
@@ -29,14 +29,14 @@ public sealed class FishingFishGuideUI : MonoBehaviour
         if (IsOpen && Keyboard.current != null && Keyboard.current.escapeKey.wasPressedThisFrame) CloseGuide();
     }
 
-    public void ToggleGuide()
+    private void ToggleGuide()
     {
         UIAudioPlayer.PlayClick();
         if (IsOpen) CloseGuide();
         else OpenGuide();
     }
 
-    public bool OpenGuide()
+    private bool OpenGuide()
     {
         if (IsOpen || !CanOpen) return false;
         if (Settings == null) Settings = Resources.Load<GameFrontEndSettings>("FrontEnd/GameFrontEndSettings");
@@ -81,7 +81,7 @@ public sealed class FishingFishGuideUI : MonoBehaviour
         }
     }
 
-    public void CloseGuide()
+    private void CloseGuide()
     {
         if (!IsOpen) return;
         IsOpen = false;
