@@ -1,4 +1,4 @@
-// Stand-in for Unity's EventSystems: selection, and pointer events that the host sends to an object's
+// Stand-in for the Unity engine (EventSystems): selection, and pointer events that the host sends to an object's
 // handlers (enter, exit, down, up, click, the drag stages), found up the hierarchy as Unity does.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stand-in for the Unity Input System: Keyboard.current with the keys the game reads, set by the host.
+// Stand-in for the Unity engine (Input System): Keyboard.current with the keys the game reads, set by the host.
 using System.Collections.Generic;
 
 namespace UnityEngine.InputSystem

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro: text components that hold their text and settings; SetText formats {0}.
+// Stand-in for the Unity engine (TextMeshPro): text components that hold their text and settings; SetText formats {0}.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;

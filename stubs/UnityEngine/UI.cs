@@ -1,4 +1,4 @@
-// Stand-in for Unity's uGUI: graphics hold their values, buttons click, scroll rects move their content.
+// Stand-in for the Unity engine (uGUI): graphics hold their values, buttons click, scroll rects move their content.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
