@@ -69,9 +69,16 @@ namespace Play
             Step(1);
         }
 
-        public void Click(string name, PointerEventData.InputButton button = PointerEventData.InputButton.Left) { EventSystem.Click(Find(name), button); Step(1); }
-        public void Hover(string name) { EventSystem.Hover(Find(name)); Step(1); }
-        public void Drag(string source, string target) { EventSystem.Drag(Find(source), Find(target)); Step(1); }
+        public void Click(string name, PointerEventData.InputButton button = PointerEventData.InputButton.Left) { EventSystem.Click(Pointed(name), button); Step(1); }
+        public void Hover(string name) { EventSystem.Hover(Pointed(name)); Step(1); }
+        public void Drag(string source, string target) { EventSystem.Drag(Pointed(source), Find(target)); Step(1); }
+
+        GameObject Pointed(string name)
+        {
+            GameObject go = Find(name);
+            if (!EventSystem.TakesPointer(go)) throw new InvalidOperationException(name + " does not take pointer input now");
+            return go;
+        }
 
         /// <summary>The active object of that name (or path A/B); the one on the frontmost canvas wins.</summary>
         public GameObject Find(string name)

@@ -129,6 +129,15 @@ namespace UnityEngine.EventSystems
             hovered = go;
         }
 
+        /// <summary>Whether pointer rays reach go: no CanvasGroup above it stops them.</summary>
+        public static bool TakesPointer(GameObject go)
+        {
+            for (Transform t = go.transform; t != null; t = t.parent)
+                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
+                    if (g.enabled && !g.blocksRaycasts) return false;
+            return true;
+        }
+
         /// <summary>Host: a full click (enter, down, up, click) with the given button on go.</summary>
         public static void Click(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
