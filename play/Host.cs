@@ -61,12 +61,12 @@ namespace Play
         }
 
         public void Hold(Key key, float seconds) => Hold(new[] { key }, seconds);
+        // The keys go up at the next frame, so a following hold of the same key keeps it down throughout.
         public void Hold(Key[] keys, float seconds)
         {
             foreach (Key key in keys) Keyboard.current.SetKey(key, true);
             Wait(seconds);
             foreach (Key key in keys) Keyboard.current.SetKey(key, false);
-            Step(1);
         }
 
         public void Click(string name, PointerEventData.InputButton button = PointerEventData.InputButton.Left) { EventSystem.Click(Pointed(name), button); Step(1); }
