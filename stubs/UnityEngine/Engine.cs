@@ -20,7 +20,6 @@ namespace UnityEngine
         static readonly List<Object> destroyQueue = new List<Object>();
         static readonly List<(Object target, float time)> timedDestroys = new List<(Object, float)>();
         static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
-        static readonly List<string> sceneOrder = new List<string>();
         static readonly Dictionary<int, string> scenePaths = new Dictionary<int, string>();
         static int nextSceneHandle = 1;
         static bool building;
@@ -48,7 +47,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in objects) { go.destroyed = true; foreach (Component c in go.components) c.destroyed = true; }
             objects.Clear(); live.Clear(); ordered = null; awoken.Clear(); startPending.Clear();
-            destroyQueue.Clear(); timedDestroys.Clear(); scenes.Clear(); sceneOrder.Clear(); scenePaths.Clear();
+            destroyQueue.Clear(); timedDestroys.Clear(); scenes.Clear(); scenePaths.Clear();
             pendingLoad = null; building = false; ActiveSceneHandle = 0; nextSceneHandle = 1;
             QuitRequested = false; Log = null;
             Time.Reset(); InputSystem.Keyboard.ResetAll(); Resources.Clear(); Random.Seed(12345);
@@ -56,8 +55,8 @@ namespace UnityEngine
             Time.timeScale = 1f; AudioListener.pause = false; AudioListener.volume = 1f;
         }
 
-        /// <summary>Host: register a scene path (in build order) with the code that builds it.</summary>
-        public static void RegisterScene(string path, Action build) { if (!scenes.ContainsKey(path)) sceneOrder.Add(path); scenes[path] = build; }
+        /// <summary>Host: register a scene path with the code that builds it.</summary>
+        public static void RegisterScene(string path, Action build) => scenes[path] = build;
         internal static bool HasScene(string path) => path != null && scenes.ContainsKey(path);
         internal static string ScenePath(int handle) => scenePaths.TryGetValue(handle, out var p) ? p : "";
 

@@ -247,7 +247,6 @@ namespace UnityEngine
         public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
         public void Expand(float amount) => extents += new Vector3(amount, amount, amount) * 0.5f;
         public void Expand(Vector3 amount) => extents += amount * 0.5f;
-        internal bool Intersects2D(Bounds b) => min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y;
     }
 
     public struct Plane
