@@ -112,6 +112,12 @@ namespace Game.Tests
             Game.Wait(0.5f);
             Assert.Equal(Scenes.Cover, ActiveScene);
             Assert.Contains("SampleScene", File.ReadAllText(Path.Combine(Data, "SaveSlots", "slot-1", "checkpoint.json")));
+            Assert.Null(PersistentWallet.Active);
+            Assert.Null(Scene4EquipmentLoadoutPanel.Active);
+            Game.Click("SaveButton");
+            Game.Click("Slot3");
+            Game.Wait(0.1f);
+            Assert.False(GameSaveProfiles.Exists(3));
             Game.Press(Key.Escape);
             Assert.DoesNotContain("返回封面", Screen);
             Game.Click("Quit");

@@ -179,6 +179,10 @@ namespace Game.Tests
             Assert.Equal("ModalCancel", EventSystem.current.currentSelectedGameObject.name);
             Game.Press(Key.Escape);
             Assert.False(controller.View.Modal.activeSelf);
+            Assert.False(GameFrontEnd.IsMenuOpen);
+            Game.Press(Key.Escape);
+            Assert.True(GameFrontEnd.IsMenuOpen);
+            Game.Press(Key.Escape);
             Game.Click("Quote3");
             Game.Click("ConfirmTrade");
             Game.Click("ModalConfirm");

@@ -45,6 +45,8 @@ namespace Game.Tests
             Assert.Equal(Scenes.Arrival, ActiveScene);
             Game.Wait(1f);
             Assert.Equal(Scenes.Shop, ActiveScene);
+            Game.Click("NextDay");
+            Assert.Contains("结束今天？", Screen);
         }
 
         [Fact]

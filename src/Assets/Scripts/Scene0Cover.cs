@@ -14,6 +14,8 @@ public sealed class Scene0Cover : MonoBehaviour
     {
         StartButton.onClick.AddListener(StartSelected);
         SaveButton.onClick.AddListener(OpenSaves);
+        if (Fishing.Shop.PersistentWallet.Active != null) Destroy(Fishing.Shop.PersistentWallet.Active.gameObject);
+        if (Fishing.Shop.Scene4EquipmentLoadoutPanel.Active != null) Destroy(Fishing.Shop.Scene4EquipmentLoadoutPanel.Active.gameObject);
         RefreshSelection();
         AudioSource music = GetComponent<AudioSource>();
         if (music != null)
@@ -40,8 +42,6 @@ public sealed class Scene0Cover : MonoBehaviour
         // 继续游戏优先回到存档所在的最近场景。
         string target = GameSaveProfiles.ResumeScene(slot);
         if (!GameSceneFlow.CanLoad(target, out message)) { SelectedSaveText.text = message; return; }
-        if (Fishing.Shop.PersistentWallet.Active != null) Destroy(Fishing.Shop.PersistentWallet.Active.gameObject);
-        if (Fishing.Shop.Scene4EquipmentLoadoutPanel.Active != null) Destroy(Fishing.Shop.Scene4EquipmentLoadoutPanel.Active.gameObject);
         if (!GameSceneFlow.TryLoad(target, out message)) SelectedSaveText.text = message;
     }
     public void OpenSaves()

@@ -90,6 +90,7 @@ namespace Fishing.Shop
                 Status(Session.LoadNotice??(Session.Busy?"有一笔尚未完成的交易，点击继续议价恢复。":"欢迎光临！选择商品，或点击背包整理物品。"));}
             catch(Exception e){StatusText.text="试玩存档加载失败："+e.Message;Debug.LogError(e,this);enabled=false;}
         }
+        void Start(){NextDay.interactable=!IsSettlementPlaying&&!GameSceneFlow.IsLoading;}
         void OnDestroy(){if(Active==this)Active=null;}
         public void PreviewInEditor(){fishSelection.Clear();CounterDisplay?.ClearAll();Session=new Scene4Ledger(Catalog,Settings,null);Bind();Refresh();Status("欢迎光临！选择商品，或点击背包整理物品。");}
 
