@@ -95,7 +95,7 @@ namespace Play
                 zone.EnsureGroups();
                 zone.ZoneID = layer + 1;
                 zone.xMin = -60f; zone.xMax = 60f; zone.yMax = -30f * layer; zone.yMin = -30f * (layer + 1);
-                var rock = Sprite("Rock" + (layer + 1), zone.RockGroup, new Vector3(18f, zone.yMin + 1f, 0f), 400, 200);
+                var rock = Sprite("Rock" + (layer + 1), zone.RockGroup, new Vector3(18f, zone.yMin + 0.5f, 0f), 400, 200);
                 Box(rock.gameObject, new Vector2(4f, 2f));
                 zone.FishSpawns = residents[layer].Select((id, i) => new MapZone.FishSpawn
                 {
@@ -149,6 +149,8 @@ namespace Play
             var castAudio = player.AddComponent<FishingCastAudio>();
             castAudio.Cast = cast; castAudio.Source = player.AddComponent<AudioSource>();
             castAudio.Source.clip = new AudioClip("cast", 0.6f);
+            castAudio.Source.playOnAwake = false;
+            cast.CastRodPeakReached.AddListener(castAudio.RequestPlay);
             departure.Cast = cast;
 
             var spawner = new GameObject("FishZoneSpawner").AddComponent<FishZoneSpawner>();
@@ -172,6 +174,7 @@ namespace Play
             listView.ProgressTitle = UI.Text(listPanel, "ProgressTitle", "", font, 24, 0, 0, 320, 40);
             listView.Scroll = UI.Scroll(listPanel, "CatchScroll", 0, 44, 320, 460, out RectTransform listContent);
             list.Content = listContent; list.ScrollView = listView;
+            listContent.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 8f;
             list.EmptyState = UI.Text(listPanel, "EmptyState", "鱼获清单", font, 24, 0, 200, 320, 40).gameObject;
 
             var summary = hud.AddComponent<CatchSummaryUI>();
@@ -183,6 +186,7 @@ namespace Play
             summary.Stats = GameMenuUI.Text(summary.Panel, "Stats", "", settings, 30f, new Vector2(0f, 300f), new Vector2(400f, 50f));
             summary.Scroll = UI.Scroll(summary.Panel, "SummaryScroll", 20, 100, 400, 560, out RectTransform summaryContent);
             summary.Content = summaryContent;
+            summaryContent.gameObject.AddComponent<VerticalLayoutGroup>().spacing = 8f;
             summary.EmptyMessage = GameMenuUI.Text(summary.Panel, "EmptyMessage", "", settings, 26f, Vector2.zero, new Vector2(400f, 50f));
 
             Image recallKey = KeyButton(hud.transform, "RecallButton", "收竿", new Vector2(820f, -400f), out CanvasGroup recallVisibility);

@@ -198,8 +198,29 @@ namespace UnityEngine.UI
         public float preferredHeight { get; set; } = -1f;
     }
 
+    public class VerticalLayoutGroup : UIBehaviour
+    {
+        public float spacing { get; set; }
+    }
+
     public static class LayoutRebuilder
     {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
+        /// <summary>A vertical group stacks its active children from its top edge down, each as tall as its preferred height.</summary>
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+            var group = layoutRoot.GetComponent<VerticalLayoutGroup>();
+            if (group == null) return;
+            float y = 0f;
+            foreach (RectTransform child in layoutRoot)
+            {
+                if (!child.gameObject.activeSelf) continue;
+                var element = child.GetComponent<LayoutElement>();
+                float height = element != null && element.preferredHeight >= 0f ? element.preferredHeight : child.sizeDelta.y;
+                child.anchorMin = child.anchorMax = new Vector2(0f, 1f);
+                child.sizeDelta = new Vector2(child.sizeDelta.x, height);
+                child.anchoredPosition = new Vector2(child.pivot.x * child.sizeDelta.x, -y - (1f - child.pivot.y) * height);
+                y += height + group.spacing;
+            }
+        }
     }
 }

@@ -51,7 +51,10 @@ namespace Game.Tests
         public void CastingDropsTheHookWhichSinksToTheLineLimitAndSteers()
         {
             Start(Scenes.Fishing);
+            AudioSource castSound = Find<FishingCastAudio>().Source;
+            Assert.False(castSound.isPlaying);
             Game.Press(Key.Space);
+            WaitUntil(() => castSound.isPlaying, 2f);
             WaitUntil(() => Cast.State == FishingCastController.CastState.Underwater, 5f);
             Assert.True(Cast.Hook.position.y < 0f);
             WaitUntil(() => Cast.IsAtLineDepthLimit, 10f);
@@ -59,6 +62,8 @@ namespace Game.Tests
             Assert.Equal(-28f, Cast.MinimumHookY, 2);
             Game.Wait(1f);
             Assert.Equal(-28f, Cast.Hook.position.y, 2);
+            float hookBottom = Cast.HookBody.GetComponent<Collider2D>().bounds.min.y;
+            Assert.All(Object.FindObjectsByType<MapZone>().SelectMany(zone => zone.RockGroup.GetComponentsInChildren<Collider2D>()), rock => Assert.True(rock.bounds.max.y < hookBottom));
             Vector3 before = Cast.Hook.position;
             Game.Hold(Key.W, 1f);
             Assert.True(Cast.Hook.position.y > before.y + 3f);
@@ -111,16 +116,32 @@ namespace Game.Tests
             Assert.False(Cast.QteInputLocked);
         }
 
+        static bool Inside(RectTransform inner, RectTransform outer)
+        {
+            Vector3[] a = new Vector3[4], b = new Vector3[4];
+            inner.GetWorldCorners(a);
+            outer.GetWorldCorners(b);
+            return a[0].x >= b[0].x && a[0].y >= b[0].y && a[2].x <= b[2].x && a[2].y <= b[2].y;
+        }
+
+        /// <summary>How many catch cards stand at a height of their own.</summary>
+        static int Rows(RectTransform content) => content.GetComponentsInChildren<FishCard>().Select(card => Mathf.Round(card.transform.position.y)).Distinct().Count();
+
         [Fact]
         public void RecallingShowsTheCatchSummaryAndCastingResumes()
         {
             Start(Scenes.Fishing);
             CastAndWaitForBite();
+            FishSpeciesDefinition first = Find<FishZoneSpawner>().PendingFish.Definition;
             ReelIn();
+            var list = Find<CaughtFishList>();
+            list.RecordCatch(Object.FindObjectsByType<Fish>().First(fish => fish.Definition != first));
+            Assert.Equal(2, Rows(list.Content));
             Game.Click("RecallButton");
             WaitUntil(() => Find<CatchSummaryUI>().IsVisible, 10f);
             Assert.Equal(FishingCastController.CastState.Ready, Cast.State);
-            Assert.Contains("1种 · 1条", Screen);
+            Assert.Contains("2种 · 2条", Screen);
+            Assert.Equal(2, Rows(Find<CatchSummaryUI>().Content));
             Game.Press(Key.Space);
             Assert.Equal(FishingCastController.CastState.Ready, Cast.State);
             Game.Press(Key.Escape);
@@ -144,6 +165,8 @@ namespace Game.Tests
             Vector3 hook = Cast.Hook.position;
             Game.Wait(1f);
             Assert.Equal(hook, Cast.Hook.position);
+            var body = (RectTransform)Game.Find("Species11").transform.parent;
+            Assert.All(Enumerable.Range(0, 12), i => Assert.True(Inside((RectTransform)Game.Find("Species" + i).transform, body)));
             Game.Click("Species0");
             Assert.Contains("栖息水层：浅水层", Screen);
             Game.Press(Key.Escape);

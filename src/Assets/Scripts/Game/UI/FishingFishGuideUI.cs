@@ -50,7 +50,7 @@ public sealed class FishingFishGuideUI : MonoBehaviour
         for (int i = 0; i < species.Length; i++)
         {
             FishSpeciesDefinition fish = species[i];
-            GameMenuUI.Button(body, "Species" + i, fish.DisplayName, Settings, new Vector2(-330, 190 - i * 64), new Vector2(400, 56)).onClick.AddListener(() => ShowSpecies(fish));
+            GameMenuUI.Button(body, "Species" + i, fish.DisplayName, Settings, new Vector2(-330, 190 - i * 46), new Vector2(400, 40)).onClick.AddListener(() => ShowSpecies(fish));
         }
         detail = GameMenuUI.Text(body, "Detail", "点击左侧查看资料", Settings, 30f, new Vector2(220, 20), new Vector2(620, 520), TextAlignmentOptions.TopLeft);
         GameMenuUI.Button(body, "Close", "关闭", Settings, new Vector2(220, -320), new Vector2(260, 62)).onClick.AddListener(CloseGuide);
