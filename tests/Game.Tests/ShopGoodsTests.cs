@@ -199,7 +199,9 @@ namespace Game.Tests
             controller = Find<Scene4ShopController>();
             Game.Click("Page1");
             Game.Click("Slot0");
+            Assert.StartsWith("渔力等级", controller.View.ProductHint.text);
             Game.Click("Purchase");
+            Assert.StartsWith("渔力等级", controller.View.ModalBody.text);
             Game.Click("ModalConfirm");
             Assert.Contains("已购入「入门鱼竿」", Screen);
             Assert.Equal(540, controller.Session.Coins);

@@ -69,6 +69,17 @@ namespace Game.Tests
             Assert.True(Ledger().ImportVoyageCatch("voyage-2", new Dictionary<string, int> { { "Cod", 1 } }, out _));
             Assert.False(Ledger().BeginTrade(new Dictionary<string, int> { { "Cod", 1 } }, 0, out string reason));
             Assert.Equal("今日已经完成正式售鱼，请开始下一试玩日", reason);
+
+            EditSave(state => { state.Coins = 0; state.Maintenance = 10000; state.Traded = false; });
+            Restart(Scenes.Shop);
+            Game.Click("SellMode");
+            Game.Click("Tab0");
+            Quote(0);
+            after = Ledger();
+            Assert.Null(after.LoadNotice);
+            Assert.Equal(0, after.FishCount("Cod"));
+            Assert.Equal(0, after.Coins);
+            Assert.Equal(after.State.Receipt.Income, after.State.Receipt.Maintenance);
         }
 
         [Fact]

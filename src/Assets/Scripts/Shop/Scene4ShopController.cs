@@ -195,7 +195,7 @@ namespace Fishing.Shop
             }
             if (page != ShopPage.Gear || productIndex < 0) return;
             ShopProduct product = Catalog.Products[productIndex];
-            ShowModal("购买" + product.DisplayName, product.Description + "\n价格 " + product.Price + " G\n购买后余额 " + (session.Coins - product.Price) + " G", () =>
+            ShowModal("购买" + product.DisplayName, ShopEquipmentPresentation.Description(product) + "\n价格 " + product.Price + " G\n购买后余额 " + (session.Coins - product.Price) + " G", () =>
             {
                 Notify(session.TryBuy(product.Id, out string error) ? "已购入「" + product.DisplayName + "」" : error);
                 Refresh();
@@ -308,7 +308,7 @@ namespace Fishing.Shop
             View.SelectAllButton.interactable = canTrade && stock.Count > 0;
             View.PurchaseLabel.text = page == ShopPage.Cards ? "随机抽卡 " + Catalog.PreviewCardDrawPrice + " G" : "购买";
             View.PurchaseButton.interactable = page == ShopPage.Cards ? session.CanSpend(Catalog.PreviewCardDrawPrice) : page == ShopPage.Gear && productIndex >= 0 && session.CanSpend(Catalog.Products[productIndex].Price) && (Catalog.Products[productIndex].Repeatable || session.OwnedCount(Catalog.Products[productIndex].Id) == 0);
-            View.ProductHint.text = page == ShopPage.Catch ? "点击选择整批，使用 + / - 调整数量" : page == ShopPage.Gear ? productIndex >= 0 ? Catalog.Products[productIndex].Description : "选择商品，查看说明并购买" : "机制卡通过随机抽取获得";
+            View.ProductHint.text = page == ShopPage.Catch ? "点击选择整批，使用 + / - 调整数量" : page == ShopPage.Gear ? productIndex >= 0 ? ShopEquipmentPresentation.Description(Catalog.Products[productIndex]) : "选择商品，查看说明并购买" : "机制卡通过随机抽取获得";
         }
     }
 }
