@@ -6,9 +6,9 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
-    public enum AnimatorUpdateMode { Normal, Fixed, UnscaledTime }
+    public enum AnimatorControllerParameterType { Float = 1, Trigger = 9 }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullCompletely = 2 }
+    public enum AnimatorUpdateMode { UnscaledTime = 2 }
 
     public class AnimationClip : Object
     {
@@ -61,7 +61,7 @@ namespace UnityEngine
 
     public class AnimatorControllerParameter
     {
-        public string name { get; set; }
+        internal string name { get; set; }
         public int nameHash => Animator.StringToHash(name);
         public AnimatorControllerParameterType type { get; set; }
     }
@@ -107,7 +107,7 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
             var s = Lookup(stateNameHash);
-            if (s == null) { Debug.LogWarning("Animator.GotoState: State could not be found", this); return; }
+            if (s == null) { Debug.LogWarning("Animator on " + name + ": no state with hash " + stateNameHash + " to play.", this); return; }
             layers.TryGetValue(s.Layer, out Playing current);
             if (current != null && current.State == s && float.IsNegativeInfinity(normalizedTime)) return;
             layers[s.Layer] = new Playing { State = s, Seconds = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * s.Clip.length };

@@ -18,7 +18,6 @@ namespace UnityEngine
         static readonly HashSet<Component> awoken = new HashSet<Component>();
         static readonly List<Component> startPending = new List<Component>();
         static readonly List<Object> destroyQueue = new List<Object>();
-        static readonly List<(Object target, float time)> timedDestroys = new List<(Object, float)>();
         static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
         static readonly Dictionary<int, string> scenePaths = new Dictionary<int, string>();
         static int nextSceneHandle = 1;
@@ -26,7 +25,7 @@ namespace UnityEngine
         static string pendingLoad;
         static float loadReadyAt;
         /// <summary>How long an asynchronous scene load takes, in unscaled seconds.</summary>
-        public const float LoadSeconds = 0.25f;
+        const float LoadSeconds = 0.25f;
         internal static int ActiveSceneHandle;
         internal static int NewObjectScene => building ? buildHandle : ActiveSceneHandle;
         static int buildHandle;
@@ -47,7 +46,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in objects) { go.destroyed = true; foreach (Component c in go.components) c.destroyed = true; }
             objects.Clear(); live.Clear(); ordered = null; awoken.Clear(); startPending.Clear();
-            destroyQueue.Clear(); timedDestroys.Clear(); scenes.Clear(); scenePaths.Clear();
+            destroyQueue.Clear(); scenes.Clear(); scenePaths.Clear();
             pendingLoad = null; building = false; ActiveSceneHandle = 0; nextSceneHandle = 1;
             QuitRequested = false; Log = null;
             Time.Reset(); InputSystem.Keyboard.ResetAll(); Resources.Clear(); Random.Seed(12345);
@@ -252,15 +251,13 @@ namespace UnityEngine
                     }
         }
 
-        internal static void ScheduleDestroy(Object o, float delay)
+        internal static void ScheduleDestroy(Object o)
         {
-            if (delay > 0f) timedDestroys.Add((o, Time.time + delay));
-            else if (!destroyQueue.Contains(o)) destroyQueue.Add(o);
+            if (!destroyQueue.Contains(o)) destroyQueue.Add(o);
         }
 
         static void EndOfFrame()
         {
-            foreach (var due in timedDestroys.Where(d => d.time <= Time.time).ToArray()) { timedDestroys.Remove(due); destroyQueue.Add(due.target); }
             while (destroyQueue.Count > 0)
             {
                 var batch = destroyQueue.ToArray();
@@ -305,7 +302,7 @@ namespace UnityEngine
 
         internal static AsyncOperation RequestLoad(string path)
         {
-            if (!HasScene(path)) { Debug.LogError("Scene '" + path + "' couldn't be loaded because it has not been added to the build settings."); return null; }
+            if (!HasScene(path)) { Debug.LogError("LoadSceneAsync: no scene is registered at " + path + ".", null); return null; }
             pendingLoad = path;
             loadReadyAt = Time.unscaledTime + LoadSeconds;
             return new AsyncOperation();
@@ -424,11 +421,9 @@ namespace UnityEngine
         }
     }
 
-    public class AsyncOperation : YieldInstruction { }
+    public class AsyncOperation { }
 
-    public class YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
@@ -439,7 +434,6 @@ namespace UnityEngine
 
         internal bool Ready()
         {
-            if (waiting is CustomYieldInstruction c) return !c.keepWaiting;
             if (waiting is Coroutine co) return co.done;
             return true;
         }
@@ -457,7 +451,6 @@ namespace UnityEngine
                 if (!more) { stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is IEnumerator nested) { stack.Push(nested); continue; }
-                if (y is CustomYieldInstruction c && !c.keepWaiting) continue;
                 waiting = y;
                 return;
             }
@@ -466,19 +459,14 @@ namespace UnityEngine
         }
     }
 
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
+    /// <summary>Runs as a nested routine that keeps waiting until the real-time clock passes its end.</summary>
+    public class WaitForSecondsRealtime : IEnumerator
     {
         readonly float until;
         public WaitForSecondsRealtime(float seconds) { until = Time.realtimeSinceStartup + seconds; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < until;
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => Time.realtimeSinceStartup < until;
+        void IEnumerator.Reset() { }
     }
 
     public static class Time
@@ -509,14 +497,13 @@ namespace UnityEngine
         internal static void EndFixed() { time = savedTime; deltaTime = frameDelta; }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static class Debug
     {
         static string Text(object message, Object context) => message?.ToString() ?? "Null";
         public static void LogWarning(object message) => Engine.Write(LogType.Warning, Text(message, null));
         public static void LogWarning(object message, Object context) => Engine.Write(LogType.Warning, Text(message, context));
-        public static void LogError(object message) => Engine.Write(LogType.Error, Text(message, null));
         public static void LogError(object message, Object context) => Engine.Write(LogType.Error, Text(message, context));
         public static void LogException(Exception exception, Object context) => Engine.Write(LogType.Exception, exception.ToString());
     }

@@ -7,30 +7,25 @@ using UnityEngine.Events;
 
 namespace UnityEngine.EventSystems
 {
-    public interface IEventSystemHandler { }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IInitializePotentialDragHandler : IEventSystemHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
+    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
+    public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IInitializePotentialDragHandler { void OnInitializePotentialDrag(PointerEventData eventData); }
+    public interface IBeginDragHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler { void OnEndDrag(PointerEventData eventData); }
+    public interface IScrollHandler { void OnScroll(PointerEventData eventData); }
+    public interface ICancelHandler { void OnCancel(BaseEventData eventData); }
 
     public class UIBehaviour : MonoBehaviour { }
 
-    public class BaseEventData
-    {
-        public BaseEventData(EventSystem eventSystem) { }
-    }
+    public class BaseEventData { }
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton { Left, Right, Middle }
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
+        public enum InputButton { Left, Right }
         public InputButton button { get; set; }
         public Vector2 position { get; set; }
         public int pointerId { get; set; } = -1;
@@ -39,31 +34,27 @@ namespace UnityEngine.EventSystems
         public Camera pressEventCamera { get; set; }
     }
 
-    public enum EventTriggerType { PointerEnter, PointerExit, PointerDown, PointerUp, PointerClick, Drag, Drop, Scroll, UpdateSelected, Select, Deselect, Move, InitializePotentialDrag, BeginDrag, EndDrag, Submit, Cancel }
+    public enum EventTriggerType { PointerEnter, PointerExit, PointerClick, Drag, Scroll, InitializePotentialDrag, BeginDrag, EndDrag }
 
-    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerDownHandler, IPointerUpHandler, IPointerClickHandler,
-        IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler, ICancelHandler
+    public class EventTrigger : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler,
+        IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
     {
-        [Serializable] public class TriggerEvent : UnityEvent<BaseEventData> { }
         [Serializable]
         public class Entry
         {
             public EventTriggerType eventID = EventTriggerType.PointerClick;
-            public TriggerEvent callback = new TriggerEvent();
+            public UnityEvent<BaseEventData> callback = new UnityEvent<BaseEventData>();
         }
         public List<Entry> triggers { get; set; } = new List<Entry>();
         void Run(EventTriggerType id, BaseEventData data) { foreach (Entry e in triggers.ToArray()) if (e.eventID == id) e.callback.Invoke(data); }
         public virtual void OnPointerEnter(PointerEventData d) => Run(EventTriggerType.PointerEnter, d);
         public virtual void OnPointerExit(PointerEventData d) => Run(EventTriggerType.PointerExit, d);
-        public virtual void OnPointerDown(PointerEventData d) => Run(EventTriggerType.PointerDown, d);
-        public virtual void OnPointerUp(PointerEventData d) => Run(EventTriggerType.PointerUp, d);
         public virtual void OnPointerClick(PointerEventData d) => Run(EventTriggerType.PointerClick, d);
         public virtual void OnInitializePotentialDrag(PointerEventData d) => Run(EventTriggerType.InitializePotentialDrag, d);
         public virtual void OnBeginDrag(PointerEventData d) => Run(EventTriggerType.BeginDrag, d);
         public virtual void OnDrag(PointerEventData d) => Run(EventTriggerType.Drag, d);
         public virtual void OnEndDrag(PointerEventData d) => Run(EventTriggerType.EndDrag, d);
         public virtual void OnScroll(PointerEventData d) => Run(EventTriggerType.Scroll, d);
-        public virtual void OnCancel(BaseEventData d) => Run(EventTriggerType.Cancel, d);
     }
 
     public class EventSystem : UIBehaviour
@@ -91,20 +82,20 @@ namespace UnityEngine.EventSystems
             return Camera.main != null ? (Vector2)Camera.main.WorldToScreenPoint(go.transform.position) : Vector2.zero;
         }
 
-        static PointerEventData Data(GameObject go, PointerEventData.InputButton button) => new PointerEventData(current)
+        static PointerEventData Data(GameObject go, PointerEventData.InputButton button) => new PointerEventData
         {
             button = button, position = ScreenCentre(go), pointerId = button == PointerEventData.InputButton.Left ? -1 : -2, eligibleForClick = true,
         };
 
         // The first object up from go that handles T, as Unity's ExecuteEvents.ExecuteHierarchy finds it.
-        static GameObject Handler<T>(GameObject go) where T : IEventSystemHandler
+        static GameObject Handler<T>(GameObject go)
         {
             for (Transform t = go != null ? go.transform : null; t != null; t = t.parent)
                 if (t.gameObject.activeInHierarchy && t.GetComponents<T>().Any(h => !(h is Behaviour b) || b.isActiveAndEnabled)) return t.gameObject;
             return null;
         }
 
-        static GameObject Execute<T>(GameObject go, Action<T> call) where T : IEventSystemHandler
+        static GameObject Execute<T>(GameObject go, Action<T> call)
         {
             GameObject target = Handler<T>(go);
             if (target == null) return null;
@@ -120,7 +111,7 @@ namespace UnityEngine.EventSystems
         {
             var oldChain = Chain(hovered).Where(g => g).ToList();
             var newChain = Chain(go).ToList();
-            PointerEventData data = go != null ? Data(go, PointerEventData.InputButton.Left) : new PointerEventData(current);
+            PointerEventData data = go != null ? Data(go, PointerEventData.InputButton.Left) : new PointerEventData();
             foreach (GameObject g in oldChain.Where(g => !newChain.Contains(g)))
                 foreach (IPointerExitHandler h in g.transform.GetComponents<IPointerExitHandler>()) if (!(h is Behaviour b) || b.isActiveAndEnabled) h.OnPointerExit(data);
             foreach (GameObject g in Enumerable.Reverse(newChain.Where(g => !oldChain.Contains(g)).ToList()))

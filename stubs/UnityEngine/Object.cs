@@ -10,8 +10,8 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
+    public enum FindObjectsSortMode { None }
+    public enum SendMessageOptions { DontRequireReceiver = 1 }
 
     public class Object
     {
@@ -35,12 +35,7 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => Alive(o);
 
-        public static void Destroy(Object o) => Destroy(o, 0f);
-        public static void Destroy(Object o, float t)
-        {
-            if (!Alive(o)) return;
-            Engine.ScheduleDestroy(o, t);
-        }
+        public static void Destroy(Object o) { if (Alive(o)) Engine.ScheduleDestroy(o); }
         public static void DestroyImmediate(Object o) { if (Alive(o)) Engine.DestroyNow(o); }
         public static void DontDestroyOnLoad(Object o)
         {
@@ -51,7 +46,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Engine.Clone(original, null, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Engine.Clone(original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Engine.Clone(original, parent, false);
 
         public static T FindAnyObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).FirstOrDefault();
         public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
@@ -81,7 +75,6 @@ namespace UnityEngine
         internal bool active = true;
         internal int sceneHandle;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] types)
         {
@@ -109,7 +102,7 @@ namespace UnityEngine
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
             {
@@ -127,7 +120,7 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => transform.GetComponent<T>();
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
+        internal Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
 
         public static GameObject Find(string name) => Engine.SceneObjects().FirstOrDefault(g => g.activeInHierarchy && g.name == name);
@@ -149,7 +142,6 @@ namespace UnityEngine
         public T[] GetComponents<T>() => owner.components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -170,13 +162,8 @@ namespace UnityEngine
         }
         public void SendMessage(string method, object value, SendMessageOptions options)
         {
-            bool received = false;
             foreach (Component c in owner.components.ToArray())
-            {
-                if (c.destroyed || !(c is MonoBehaviour)) continue;
-                received |= Engine.Invoke(c, method, value);
-            }
-            if (!received && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + method + " has no receiver!", this);
+                if (!c.destroyed && c is MonoBehaviour) Engine.Invoke(c, method, value);
         }
     }
 
@@ -202,7 +189,7 @@ namespace UnityEngine
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (!owner.activeInHierarchy) { Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!", this); return null; }
+            if (!owner.activeInHierarchy) { Debug.LogError("StartCoroutine on " + name + ": an inactive object runs no routine.", this); return null; }
             var co = new Coroutine(this, routine);
             coroutines.Add(co);
             co.Step();

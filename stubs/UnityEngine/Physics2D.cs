@@ -6,11 +6,11 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum RigidbodyType2D { Dynamic, Kinematic, Static }
-    public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode2D { Discrete, Continuous }
+    public enum RigidbodyType2D { Dynamic, Kinematic }
+    public enum RigidbodyInterpolation2D { None }
+    public enum CollisionDetectionMode2D { Continuous = 1 }
     [Flags]
-    public enum RigidbodyConstraints2D { None = 0, FreezePositionX = 1, FreezePositionY = 2, FreezeRotation = 4, FreezePosition = 3, FreezeAll = 7 }
+    public enum RigidbodyConstraints2D { FreezePositionX = 1, FreezePositionY = 2, FreezeRotation = 4, FreezeAll = 7 }
 
     public sealed class Rigidbody2D : Component
     {
@@ -128,7 +128,7 @@ namespace UnityEngine
             var colliders = Colliders().ToList();
             foreach (Rigidbody2D body in Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None))
             {
-                if (!body.simulated || body.bodyType == RigidbodyType2D.Static) continue;
+                if (!body.simulated) continue;
                 var c = body.constraints;
                 Vector2 v = body.linearVelocity;
                 if (body.bodyType == RigidbodyType2D.Dynamic) v += gravity * body.gravityScale * dt;

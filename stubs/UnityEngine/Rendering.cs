@@ -6,11 +6,11 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteTileMode { Continuous, Adaptive }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
-    public enum SpriteSortPoint { Center, Pivot }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum SpriteDrawMode { Simple }
+    public enum SpriteTileMode { }
+    public enum SpriteMaskInteraction { }
+    public enum SpriteSortPoint { }
 
     public class Camera : Behaviour
     {
@@ -76,23 +76,18 @@ namespace UnityEngine
         public virtual int height { get; set; }
     }
 
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-    }
-
     public sealed class Sprite : Object
     {
         /// <summary>Host: a blank placeholder sprite of the given pixel size.</summary>
         public Sprite(string name, int width, int height, float pixelsPerUnit = 100f)
         {
             this.name = name;
-            texture = new Texture2D(width, height) { name = name };
+            texture = new Texture { name = name, width = width, height = height };
             rect = new Rect(0f, 0f, width, height);
             this.pixelsPerUnit = pixelsPerUnit;
         }
         public Rect rect { get; }
-        public Texture2D texture { get; }
+        public Texture texture { get; }
         internal float pixelsPerUnit { get; }
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
     }
@@ -258,7 +253,7 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+    public enum ParticleSystemStopAction { None }
 
     public sealed class ParticleSystem : Component
     {

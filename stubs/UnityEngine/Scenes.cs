@@ -1,17 +1,15 @@
 // Stand-in for the Unity engine: SceneManagement over the scenes the host registers by path.
-using System;
 using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
-    public struct SceneHandle : IEquatable<SceneHandle>
+    public struct SceneHandle
     {
         internal int value;
         public static bool operator ==(SceneHandle a, SceneHandle b) => a.value == b.value;
         public static bool operator !=(SceneHandle a, SceneHandle b) => a.value != b.value;
-        public bool Equals(SceneHandle o) => o.value == value;
         public override bool Equals(object o) => o is SceneHandle h && h.value == value;
         public override int GetHashCode() => value;
     }

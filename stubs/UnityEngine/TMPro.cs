@@ -7,10 +7,10 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100 }
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum FontStyles { Bold = 1 }
+    public enum TextAlignmentOptions { TopLeft = 257, Center = 514, MidlineLeft = 4097, MidlineRight = 4100 }
+    public enum TextOverflowModes { Overflow, Ellipsis }
+    public enum TextWrappingModes { NoWrap, Normal }
 
     public class TMP_FontAsset : ScriptableObject { }
 

@@ -21,7 +21,7 @@ namespace UnityEngine
         public Vector3 localEulerAngles { get => localRot.eulerAngles; set => localRot = Quaternion.Euler(value); }
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public Transform root { get { Transform t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
+        internal Transform root { get { Transform t = this; while (t.parentTransform != null) t = t.parentTransform; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
@@ -108,7 +108,7 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
+        public enum Axis { Vertical = 1 }
         Vector2 anchorMinValue = new Vector2(0.5f, 0.5f), anchorMaxValue = new Vector2(0.5f, 0.5f);
         Vector2 pivotValue = new Vector2(0.5f, 0.5f), sizeDeltaValue = new Vector2(100f, 100f), anchored;
         float z;
@@ -174,7 +174,8 @@ namespace UnityEngine
             {
                 Rect pr = ParentRect;
                 Vector2 size = Vector2.Scale(pr.size, anchorMaxValue - anchorMinValue) + sizeDelta;
-                return new Rect(-Vector2.Scale(pivotValue, size), size);
+                Vector2 min = -Vector2.Scale(pivotValue, size);
+                return new Rect(min.x, min.y, size.x, size.y);
             }
         }
         public Vector2 offsetMin

@@ -6,9 +6,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public interface ICanvasElement { }
-
-    public class Graphic : UIBehaviour, ICanvasElement
+    public class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
@@ -26,8 +24,8 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
+        public enum Type { Simple, Sliced, Filled = 3 }
+        public enum FillMethod { Radial360 = 4 }
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get => overrideValue ?? sprite; set => overrideValue = value; }
         Sprite overrideValue;
@@ -57,13 +55,13 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { None }
         public Mode mode { get; set; }
     }
 
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Transition transition { get; set; } = Transition.ColorTint;
@@ -81,8 +79,7 @@ namespace UnityEngine.UI
 
     public class Button : Selectable, IPointerClickHandler
     {
-        [Serializable] public class ButtonClickedEvent : UnityEvent { }
-        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public UnityEvent onClick { get; set; } = new UnityEvent();
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (eventData.button != PointerEventData.InputButton.Left || !isActiveAndEnabled || !IsInteractable()) return;
@@ -92,12 +89,12 @@ namespace UnityEngine.UI
 
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Clamped = 2 }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         internal bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public MovementType movementType { get; set; }
         public float scrollSensitivity { get; set; } = 1f;
         public float decelerationRate { get; set; } = 0.135f;
         public Vector2 velocity { get; set; }
@@ -146,7 +143,7 @@ namespace UnityEngine.UI
         public virtual void OnScroll(PointerEventData eventData) { }
         void Clamp()
         {
-            if (movementType == MovementType.Unrestricted || !vertical) return;
+            if (!vertical) return;
             float n = verticalNormalizedPosition;
             if (n < 0f || n > 1f) verticalNormalizedPosition = Mathf.Clamp01(n);
         }
@@ -156,7 +153,7 @@ namespace UnityEngine.UI
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public float matchWidthOrHeight { get; set; }

@@ -63,7 +63,7 @@ namespace Game.Tests
             Game.Wait(1f);
             Assert.Equal(-28f, Cast.Hook.position.y, 2);
             float hookBottom = Cast.HookBody.GetComponent<Collider2D>().bounds.min.y;
-            Assert.All(Object.FindObjectsByType<MapZone>().SelectMany(zone => zone.RockGroup.GetComponentsInChildren<Collider2D>()), rock => Assert.True(rock.bounds.max.y < hookBottom));
+            Assert.All(Object.FindObjectsByType<MapZone>().SelectMany(zone => zone.RockGroup.GetComponentsInChildren<Collider2D>(false)), rock => Assert.True(rock.bounds.max.y < hookBottom));
             Vector3 before = Cast.Hook.position;
             Game.Hold(Key.W, 1f);
             Assert.True(Cast.Hook.position.y > before.y + 3f);
@@ -125,7 +125,7 @@ namespace Game.Tests
         }
 
         /// <summary>How many catch cards stand at a height of their own.</summary>
-        static int Rows(RectTransform content) => content.GetComponentsInChildren<FishCard>().Select(card => Mathf.Round(card.transform.position.y)).Distinct().Count();
+        static int Rows(RectTransform content) => content.GetComponentsInChildren<FishCard>(false).Select(card => Mathf.Round(card.transform.position.y)).Distinct().Count();
 
         [Fact]
         public void RecallingShowsTheCatchSummaryAndCastingResumes()
