@@ -12,12 +12,12 @@ public static class WaveSurfaceMath
             + p.SecondaryWaveAmplitude * Mathf.Sin(worldX * p.SecondaryWaveFrequency + time * p.SecondaryWaveSpeed);
         if (p.NoiseAmplitude != 0f)
             height += p.NoiseAmplitude * Perlin(worldX * p.NoiseScale + time * p.NoiseSpeed);
-        if (p.GaussianAmplitude > 0f && p.GaussianSpacing > 0f)
+        if (p.GaussianAmplitude > 0f)
         {
             // Crests every GaussianSpacing from GaussianOffset, moving at GaussianSpeed; the nearest one counts.
             float spacing = p.GaussianSpacing;
             float distance = Mathf.Repeat(worldX - p.GaussianOffset - p.GaussianSpeed * time + spacing * 0.5f, spacing) - spacing * 0.5f;
-            float width = Mathf.Min(Mathf.Max(p.GaussianWidth, 0.01f), spacing * 0.2f);
+            float width = Mathf.Min(p.GaussianWidth, spacing * 0.2f);
             height += p.GaussianAmplitude * Mathf.Exp(-distance * distance / (2f * width * width));
         }
         return height;

@@ -163,6 +163,12 @@ namespace Game.Tests
             Assert.Equal(30, Score(new Draw21Modifiers { FaceBonus = true }, "HH", faces));
             Assert.Equal(40, Score(new Draw21Modifiers { FaceBonus = true, TigerBonus = true }, "HH", faces));
             Assert.Equal(Score(new Draw21Modifiers(), "HH", pair) * 2, Score(new Draw21Modifiers { PlannedRankBonus = true }, "HH", pair));
+            Func<Draw21Session, bool> tens = g => g.Hand.Count == 2 && g.PointTotal == 20 && g.Hand[0].SpriteIndex % 13 != g.Hand[1].SpriteIndex % 13 && g.Hand[0].SpriteIndex / 13 != g.Hand[1].SpriteIndex / 13;
+            Assert.Equal(40, Score(new Draw21Modifiers { SamePointDifferentSuitBonus = true }, "HH", tens));
+            Func<Draw21Session, bool> triple = g => g.Hand.Count == 3 && g.Hand.All(c => c.SpriteIndex % 13 == g.Hand[0].SpriteIndex % 13) && g.PointTotal < 21;
+            Assert.Equal(Score(new Draw21Modifiers(), "HHH", triple) * 2, Score(new Draw21Modifiers { PearlTreasureBonus = true }, "HHH", triple));
+            Func<Draw21Session, bool> four = g => g.Hand.Count == 4 && g.PointTotal < 21;
+            Assert.Equal(Score(new Draw21Modifiers { MaxHandCards = 4 }, "HHHH", four) + 5, Score(new Draw21Modifiers { MaxHandCards = 4, FourCardBonus = 5 }, "HHHH", four));
             Assert.Equal(TradeDraft.RoundCoins(20m * 1.15m), Score(new Draw21Modifiers { Multiplier = 1.15m }, "HH", faces));
             Func<Draw21Session, bool> nineteen = g => g.Hand.Count == 2 && g.PointTotal == 19;
             Assert.Equal(24, Score(new Draw21Modifiers { InnerCalmBonus = true }, "HH", nineteen));

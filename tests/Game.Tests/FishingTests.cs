@@ -212,7 +212,7 @@ namespace Game.Tests
             crest.GaussianAmplitude = 0f;
             Assert.Equal(0f, WaveSurfaceMath.Displacement(10f, 0f, crest));
             var waves = new WaveSurfaceParameters { WaveAmplitude = 0.2f, WaveFrequency = 0.06f, WaveSpeed = 0.8f, NoiseAmplitude = 0.1f, NoiseScale = 0.2f, NoiseSpeed = 0.3f };
-            Assert.Equal(WaveSurfaceMath.Displacement(3.3f, 7f, waves), WaveSurfaceMath.Displacement(3.3f, 7f, waves));
+            Assert.Equal(0.2f * Mathf.Sin(3.3f * 0.06f + 7f * 0.8f), WaveSurfaceMath.Displacement(3.3f, 7f, new WaveSurfaceParameters { WaveAmplitude = 0.2f, WaveFrequency = 0.06f, WaveSpeed = 0.8f }), 4);
             Assert.InRange(WaveSurfaceMath.Displacement(3.3f, 7f, waves), -0.3f, 0.3f);
         }
 

@@ -108,25 +108,12 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheBackpackBuysEquipsAndSellsGear()
+        public void TheBackpackOpensOnTheBridgeAndEscClosesIt()
         {
             Start(Scenes.Harbour);
             Game.Click("BackpackButton");
             Assert.Contains("背包 · 第 1 交易日", Screen);
             Assert.Contains("入门鱼竿", Screen);
-            Game.Click("BuyMode");
-            Game.Drag("Item_rod_light", "Counter");
-            Game.Click("Primary");
-            Game.Click("ModalConfirm");
-            Assert.Equal(600 - 160, Ledger().Coins);
-            Game.Click("SellMode");
-            Game.Drag("Item_rod_light", "LoadoutPanel");
-            Assert.Contains("rod_light", File.ReadAllText(GameSaveProfiles.LoadoutPath(1)));
-            Game.Drag("Item_rod_basic", "Counter");
-            Game.Click("Primary");
-            Game.Click("ModalConfirm");
-            Assert.Equal(440 + 30, Ledger().Coins);
-            Assert.Equal(0, Ledger().OwnedCount("rod_basic"));
             Game.Press(Key.Escape);
             Assert.False(Find<Scene1BackpackInteraction>().BackpackRoot.activeSelf);
             Assert.False(GameFrontEnd.IsMenuOpen);

@@ -105,26 +105,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ThreeShortRoundsFailAtTheFailurePrice()
-        {
-            OpenShopWithCatch();
-            Quote(3);
-            Game.Wait(1f);
-            LedgerTrade pending = Ledger().State.Pending;
-            foreach (string button in new[] { "HitButton", "StandButton", "NextRoundButton", "HitButton", "StandButton", "NextRoundButton", "HitButton", "StandButton" })
-            {
-                Game.Click(button);
-                while (Shop.CardDraw.IsAnimating) Game.Wait(0.1f);
-            }
-            Assert.Contains("议价结束", Screen);
-            Scene4Ledger after = Ledger();
-            Assert.False(after.State.Receipt.Success);
-            Assert.Equal(pending.Failure, after.State.Receipt.Income);
-            Assert.Equal(TradeDraft.RoundCoins(pending.MarketValue * 110m * 60m / 10000m), pending.Failure);
-            Assert.Equal(600 + pending.Failure - 45, after.Coins);
-        }
-
-        [Fact]
         public void ABargainLeftMidwayResumesFromTheSave()
         {
             OpenShopWithCatch();

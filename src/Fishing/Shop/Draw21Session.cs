@@ -45,7 +45,7 @@ namespace Fishing.Shop
         public Draw21Session(int target, int seed, Draw21Modifiers modifiers)
         {
             Target = target;
-            this.modifiers = modifiers ?? new Draw21Modifiers();
+            this.modifiers = modifiers;
             foreach (PlayingSuit suit in Enum.GetValues(typeof(PlayingSuit)))
                 for (int rank = 1; rank <= 13; rank++) deck.Add(new Draw21Card(suit, rank));
             var random = new Random(seed);
@@ -102,7 +102,7 @@ namespace Fishing.Shop
 
         public bool Hit()
         {
-            if (Phase != Draw21Phase.AwaitingAction || hand.Count >= MaxHandCards || deck.Count == 0) return false;
+            if (Phase != Draw21Phase.AwaitingAction || hand.Count >= MaxHandCards) return false;
             hand.Add(deck[0]);
             deck.RemoveAt(0);
             if (PointTotal > PointLimit)

@@ -45,7 +45,6 @@ public sealed class SceneLoadingScreen : MonoBehaviour
     public static bool TryBegin(string path, out string reason)
     {
         reason = "";
-        if (IsLoading) { reason = "正在切换场景，请稍候。"; return false; }
         if (SceneManager.LoadSceneAsync(path, LoadSceneMode.Single) == null)
         {
             reason = "无法启动场景加载：" + path;
