@@ -7,7 +7,7 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum RenderMode { ScreenSpaceOverlay }
-    public enum SpriteDrawMode { Simple }
+    public enum SpriteDrawMode { }
     public enum SpriteTileMode { }
     public enum SpriteMaskInteraction { }
     public enum SpriteSortPoint { }
@@ -158,11 +158,7 @@ namespace UnityEngine
         public SpriteSortPoint spriteSortPoint { get; set; }
         public override Bounds localBounds
         {
-            get
-            {
-                if (drawMode != SpriteDrawMode.Simple) return new Bounds(Vector3.zero, new Vector3(size.x, size.y, 0f));
-                return sprite != null ? sprite.bounds : new Bounds(Vector3.zero, Vector3.zero);
-            }
+            get => sprite != null ? sprite.bounds : new Bounds(Vector3.zero, Vector3.zero);
             set { }
         }
     }

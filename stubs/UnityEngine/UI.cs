@@ -25,14 +25,14 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Filled = 3 }
-        public enum FillMethod { Radial360 = 4 }
+        public enum FillMethod { }
         public Sprite sprite { get; set; }
         public Sprite overrideSprite { get => overrideValue ?? sprite; set => overrideValue = value; }
         Sprite overrideValue;
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
         public bool fillCenter { get; set; } = true;
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
+        public FillMethod fillMethod { get; set; }
         public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); }
         float fill = 1f;
         public bool fillClockwise { get; set; } = true;
@@ -61,10 +61,10 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        public enum Transition { None, ColorTint }
+        public enum Transition { None }
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
-        public Transition transition { get; set; } = Transition.ColorTint;
+        public Transition transition { get; set; }
         public ColorBlock colors { get; set; }
         public Navigation navigation { get; set; }
         public virtual bool IsInteractable()
