@@ -211,10 +211,8 @@ namespace UnityEngine.UI
             foreach (RectTransform child in layoutRoot)
             {
                 if (!child.gameObject.activeSelf) continue;
-                var element = child.GetComponent<LayoutElement>();
-                float height = element != null && element.preferredHeight >= 0f ? element.preferredHeight : child.sizeDelta.y;
+                float height = child.GetComponent<LayoutElement>().preferredHeight;
                 child.anchorMin = child.anchorMax = new Vector2(0f, 1f);
-                child.sizeDelta = new Vector2(child.sizeDelta.x, height);
                 child.anchoredPosition = new Vector2(child.pivot.x * child.sizeDelta.x, -y - (1f - child.pivot.y) * height);
                 y += height + group.spacing;
             }
