@@ -190,16 +190,16 @@ namespace Play
         {
             string[] words = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0 || words[0].StartsWith("#")) return;
-            string arg = words.Length > 1 ? words[1] : null;
+            string Arg(int i) => i < words.Length ? words[i] : throw new ArgumentException("missing argument to " + words[0]);
             switch (words[0])
             {
-                case "wait": Wait(Seconds(arg)); break;
-                case "press": Press(ParseKeys(arg)); break;
-                case "hold": Hold(ParseKeys(arg), Seconds(words[2])); break;
-                case "click": Click(arg); break;
-                case "rclick": Click(arg, PointerEventData.InputButton.Right); break;
-                case "hover": Hover(arg); break;
-                case "drag": Drag(arg, words[2]); break;
+                case "wait": Wait(Seconds(Arg(1))); break;
+                case "press": Press(ParseKeys(Arg(1))); break;
+                case "hold": Hold(ParseKeys(Arg(1)), Seconds(Arg(2))); break;
+                case "click": Click(Arg(1)); break;
+                case "rclick": Click(Arg(1), PointerEventData.InputButton.Right); break;
+                case "hover": Hover(Arg(1)); break;
+                case "drag": Drag(Arg(1), Arg(2)); break;
                 case "show": output.Write(Show()); break;
                 case "quit": QuitRequested = true; break;
                 default: throw new ArgumentException("unknown command " + words[0]);

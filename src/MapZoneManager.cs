@@ -130,7 +130,7 @@ using UnityEngine.SceneManagement;
     private void Update() { if (Time.unscaledTime < nextCameraCheck) return; nextCameraCheck = Time.unscaledTime + Mathf.Max(0.01f, CameraCheckInterval); RefreshNow(); }
     public void RefreshNow() {
         if (!initialized || checking || !mapSceneAttached) return;
-        if (TargetCamera == null) TargetCamera = Camera.main;
+        if (TargetCamera == null || !TargetCamera.isActiveAndEnabled) TargetCamera = Camera.main;
         if (TargetCamera == null || !TargetCamera.isActiveAndEnabled) return;
         var half = Vector2.zero;
         if (IncludeCameraViewport && TargetCamera.orthographic) half = new Vector2(TargetCamera.orthographicSize * TargetCamera.aspect, TargetCamera.orthographicSize);

@@ -18,7 +18,7 @@ namespace Play
             ship.AddComponent<Rigidbody2D>();
             var hull = Sprite("Hull", ship.transform, Vector3.zero, 400, 150, 10);
             var effects = new RuntimeAnimatorController { name = "ShipEffects" }
-                .AddState("Base Layer.Idle", 1f, true).AddState("Base Layer.SailingShake", 0.8f)
+                .AddState("Base Layer.Idle", 1f, true).AddState("Base Layer.SailingShake", 0.8f).AddState("Base Layer.DockingShake", 1.2f)
                 .AddState("Base Layer.Startup", 0.8f, true).AddState("Base Layer.BoardingSplash", 0.5f)
                 .AddState("Base Layer.PropellerSpin", 0.4f, true);
             var arrival = ship.AddComponent<Scene3ArrivalSequence>();
@@ -28,7 +28,7 @@ namespace Play
             arrival.PropellerParticles = Node("PropellerParticles", ship.transform, new Vector3(-2.2f, -0.7f, 0f)).AddComponent<ParticleSystem>();
             arrival.SailingSplashAnimator = Animated(Sprite("SailingSplash", ship.transform, new Vector3(2f, -0.6f, 0f), 200, 100, 11).gameObject, effects);
             arrival.DockingSplashAnimator = Animated(Sprite("DockingSplash", ship.transform, new Vector3(0f, -0.6f, 0f), 200, 100, 11).gameObject, effects);
-            arrival.DockingShakeClip = effects.animationClips.First(c => c.name == "SailingShake");
+            arrival.DockingShakeClip = effects.animationClips.First(c => c.name == "DockingShake");
             arrival.DockingSplashClip = effects.animationClips.First(c => c.name == "BoardingSplash");
             arrival.EngineSource = ship.AddComponent<AudioSource>();
             arrival.EngineSource.clip = new AudioClip("engine", 4f);

@@ -649,7 +649,7 @@ public sealed class FishZoneSpawner : MonoBehaviour
         RemoveSchool(fish);
         if (!shuttingDown && birthZones.TryGetValue(fish, out int zoneId))
         {
-            FishProfile profile = FishProfiles.FirstOrDefault(p => p != null && p.Definition == fish.Definition);
+            FishProfile profile = FishProfiles.FirstOrDefault(p => p != null && p.Definition == fish.Definition && (p.Definition != null || p.SpeciesName == fish.SpeciesName));
             replacements.Enqueue(new Replacement { ZoneId = zoneId, Profile = profile });
         }
         birthZones.Remove(fish);

@@ -33,6 +33,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheStartAnswersACommandMissingItsArgumentAndReadsOn()
+        {
+            TextWriter stdout = System.Console.Out;
+            TextReader stdin = System.Console.In;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            System.Console.SetIn(new StringReader("hold w\ndrag SaveButton\nclick\nshow\n"));
+            try { Assert.Equal(0, Program.Main(new[] { "--data", Data })); }
+            finally { System.Console.SetOut(stdout); System.Console.SetIn(stdin); }
+            Assert.Contains("? missing argument to hold", output.ToString());
+            Assert.Contains("? missing argument to drag", output.ToString());
+            Assert.Contains("? missing argument to click", output.ToString());
+            Assert.Contains("存档 1 · 新的旅程", output.ToString());
+        }
+
+        [Fact]
         public void ContinuingASaveResumesInTheShopWhenTheDaysTradeIsDone()
         {
             Start();

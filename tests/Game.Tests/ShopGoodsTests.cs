@@ -36,6 +36,7 @@ namespace Game.Tests
             Assert.Equal(440 - 3 * 2, Ledger().Coins);
             Assert.Equal(18, Ledger().OwnedCount("basic_bait"));
             Game.Drag("Item_rod_master", "Counter");
+            Assert.True(((RectTransform)Game.Find("CounterPreview_rod_master").transform).sizeDelta.y <= ((RectTransform)Game.Find("Counter").transform).rect.height);
             Assert.Contains("金币不足", Screen);
             Game.Click("Primary");
             Assert.False(Shop.ModalPanel.activeSelf);

@@ -42,6 +42,8 @@ namespace Game.Tests
             while (arrival.State != Scene3ArrivalSequence.ArrivalState.Docked) Game.Wait(0.1f);
             Assert.Equal(arrival.StopX, arrival.transform.position.x, 2);
             Game.Wait(2.5f);
+            Assert.Equal(Animator.StringToHash("Base Layer.DockingShake"), arrival.SailingShakeAnimator.GetCurrentAnimatorStateInfo(0).fullPathHash);
+            Assert.True(arrival.DockingAnimationPlayCount > 1);
             Assert.Equal(Scenes.Arrival, ActiveScene);
             Game.Wait(1f);
             Assert.Equal(Scenes.Shop, ActiveScene);

@@ -347,7 +347,7 @@ public sealed class Scene3ArrivalSequence : MonoBehaviour
         {
             SailingShakeAnimator.enabled = true;
             SailingShakeAnimator.speed = 1f;
-            SailingShakeAnimator.Play(SailingShakeState, 0, 0f);
+            SailingShakeAnimator.Play(DockingShakeClip.name, 0, 0f);
             SailingShakeAnimator.Update(0f);
         }
         if (hasDockingSplash)
@@ -364,7 +364,7 @@ public sealed class Scene3ArrivalSequence : MonoBehaviour
     {
         if (!IsDockingAnimationPlaying) { return; }
         DockingAnimationElapsed += deltaTime;
-        if (hasDockingShake && ReplayFinishedDockingClip(SailingShakeAnimator, SailingShakeState))
+        if (hasDockingShake && ReplayFinishedDockingClip(SailingShakeAnimator, DockingShakeClip.name))
         {
             DockingAnimationPlayCount++;
         }

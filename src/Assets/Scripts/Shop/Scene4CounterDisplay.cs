@@ -30,7 +30,7 @@ namespace Fishing.Shop
                 var radians = Tilt * Mathf.Deg2Rad;
                 // Scale the whole tilted product so its bounding box fits the counter, not only each image's Y axis.
                 var boundingHeight = Mathf.Abs(Mathf.Sin(radians)) * root.sizeDelta.x + Mathf.Abs(Mathf.Cos(radians)) * root.sizeDelta.y;
-                root.sizeDelta *= 2f * Mathf.Min(1f, (DropZone.rect.height - 12f) / Mathf.Max(1f, boundingHeight));
+                root.sizeDelta *= Mathf.Min(1f, (DropZone.rect.height - 12f) / Mathf.Max(1f, boundingHeight));
             }
             Graphic graphic;
             if (sprite != null)

@@ -97,7 +97,7 @@ namespace Fishing.Shop
             if (GetComponent<CanvasScaler>() == null) { var s = gameObject.AddComponent<CanvasScaler>(); s.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize; s.referenceResolution = new Vector2(1920, 1080); s.matchWidthOrHeight = .5f; }
             if (GetComponent<GraphicRaycaster>() == null) gameObject.AddComponent<GraphicRaycaster>();
             var panel = Child(transform, "LoadoutPanel"); panelRect = (RectTransform)panel.transform; panelRect.anchorMin = panelRect.anchorMax = panelRect.pivot = new Vector2(.5f, 0f); panelRect.anchoredPosition = new Vector2(0, 10); panelRect.sizeDelta = new Vector2(950, 230); panelRect.localScale = Vector3.one * .68f;
-            var image = panel.GetComponent<Image>() ?? panel.AddComponent<Image>(); image.sprite = PanelSprite; image.type = Image.Type.Sliced; image.raycastTarget = false;
+            var image = panel.GetComponent<Image>(); if (image == null) image = panel.AddComponent<Image>(); image.sprite = PanelSprite; image.type = Image.Type.Sliced; image.raycastTarget = false;
             Text(panel.transform, "Title", "出海装备", 27, new Vector2(-220, 65), new Vector2(240, 36)).alignment = TextAlignmentOptions.Center;
             qteLevelText = Text(panel.transform, "QteLevel", "QTE 等级 0.0", 27, new Vector2(190, 65), new Vector2(360, 36));
             qteLevelText.fontStyle = FontStyles.Bold;
@@ -107,9 +107,9 @@ namespace Fishing.Shop
             {
                 float cx = (i - 2) * 166f;
                 var slot = Child(panel.transform, "Slot_" + i); var r = (RectTransform)slot.transform; r.anchorMin = r.anchorMax = r.pivot = new Vector2(.5f, .5f); r.anchoredPosition = new Vector2(cx, -12); r.sizeDelta = new Vector2(150, 104); r.localScale = Vector3.one * .9f;
-                var img = slot.GetComponent<Image>() ?? slot.AddComponent<Image>(); img.sprite = SlotSprite; img.type = Image.Type.Sliced; img.raycastTarget = true;
+                var img = slot.GetComponent<Image>(); if (img == null) img = slot.AddComponent<Image>(); img.sprite = SlotSprite; img.type = Image.Type.Sliced; img.raycastTarget = true;
                 var itemObject = Child(slot.transform, "Item"); var itemRect = (RectTransform)itemObject.transform; itemRect.anchorMin = itemRect.anchorMax = itemRect.pivot = new Vector2(.5f, .5f); itemRect.anchoredPosition = new Vector2(0, 4); itemRect.sizeDelta = new Vector2(78, 70);
-                var icon = itemObject.GetComponent<Image>() ?? itemObject.AddComponent<Image>(); icon.preserveAspect = true; icon.raycastTarget = false; slotIcons[i] = icon;
+                var icon = itemObject.GetComponent<Image>(); if (icon == null) icon = itemObject.AddComponent<Image>(); icon.preserveAspect = true; icon.raycastTarget = false; slotIcons[i] = icon;
                 var label = Text(slot.transform, "Label", Labels[i], 18, new Vector2(0, -39), new Vector2(142, 24)); label.alignment = TextAlignmentOptions.Center; slotLabels[i] = label;
                 if (i == 3)
                 {

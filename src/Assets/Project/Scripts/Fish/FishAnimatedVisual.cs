@@ -127,7 +127,7 @@ public sealed class FishAnimatedVisual : MonoBehaviour
     public void ResetVisual()
     {
         IsStruggling = false;
-        paused = false;
+        SetPaused(false);
         facing = 1f;
         ApplyPose(Vector2.right, 0f, Fish.FishState.Idle);
     }
