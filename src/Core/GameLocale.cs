@@ -135,6 +135,7 @@ public static class GameLocale
             state.Output = translated;
             if (english && translated != state.Source)
             {
+                if (!state.Modified) state.Enabled = text.enabled;
                 state.Modified = true;
                 text.enableAutoSizing = true;
                 text.fontSizeMax = state.Size;

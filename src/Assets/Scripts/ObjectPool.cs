@@ -83,7 +83,7 @@ public sealed class ObjectPool : MonoBehaviour
         if (parent == null) throw new ArgumentNullException(nameof(parent));
         Stack<GameObject> bucket = GetBucket(prefab);
         GameObject instance = null;
-        while (bucket.Count > 0 && instance == null) { instance = bucket.Pop(); IdleCount--; }
+        while (bucket.Count > 0 && instance == null) { instance = bucket.Pop(); IdleCount--; if (instance == null && (object)instance != null) sourceByInstance.Remove(instance); }
         if (instance == null) instance = CreateInactive(prefab);
         rented.Add(instance);
         instance.transform.SetParent(parent, false);

@@ -652,7 +652,7 @@ namespace Fishing.Shop
         public static Vector2 PlayingCardPosition(int index,int count)
         {
             count=Mathf.Max(1,count);index=Mathf.Clamp(index,0,count-1);
-            float step=count<=1?0:Mathf.Min(PlayingCardMaxStep,900f/(count-1));
+            float step=count<=1?0:Mathf.Min(PlayingCardMaxStep,816f/(count-1));
             return new Vector2(Mathf.Max(0,(816-(count-1)*step)/2)+index*step,-PlayingCardVerticalOffset);
         }
         public static Vector2 PlayingCardCenterPosition(int index,int count){return PlayingCardPosition(index,count)+new Vector2(PlayingCardWidth/2,-168);}

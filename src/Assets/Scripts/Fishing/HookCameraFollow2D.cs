@@ -356,7 +356,7 @@ public sealed class HookCameraFollow2D : MonoBehaviour
     {
         if (IsLockedInPlace) return;
         if (viewCamera == null) viewCamera = GetComponent<Camera>();
-        lockedPosition = transform.position;
+        lockedPosition = transform.position - appliedShakeOffset;
         lockedRotation = transform.rotation;
         lockedSize = viewCamera.orthographicSize;
         appliedShakeOffset = Vector3.zero;

@@ -175,10 +175,10 @@ public sealed class FishingEquipment : MonoBehaviour
         s.SteadyDrain *= Mathf.Lerp(.7f, 1.4f, h);
         s.MissedTapDrain *= Mathf.Lerp(.75f, 1.4f, h);
         s.ReleasedWDrain *= Mathf.Lerp(.8f, 1.35f, h);
+        s.DirectionChangeSeconds = new Vector2(.9f, 1.4f);
         s.DirectionChangeSeconds *= Mathf.Lerp(1.3f, .65f, h);
         s.MinimumRounds = s.MaximumRounds = 1;
         s.ChangeDirectionDuringRound = true;
-        s.DirectionChangeSeconds = new Vector2(.9f, 1.4f);
         s.SliderSpeed *= Mathf.Lerp(.8f, 1.5f, h);
         float mid = (s.GreenRange.x + s.GreenRange.y) * .5f, half = Mathf.Abs(s.GreenRange.y - s.GreenRange.x) * .5f;
         s.GreenRange = new Vector2(Mathf.Clamp01(mid - half * Mathf.Lerp(1.25f, .65f, h)), Mathf.Clamp01(mid + half * Mathf.Lerp(1.25f, .65f, h)));

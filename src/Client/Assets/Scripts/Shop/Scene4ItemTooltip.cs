@@ -73,7 +73,7 @@ namespace Fishing.Shop
             Cancel();
             if (item == null || Blocked) return;
             source = item;
-            enteredAt = Time.unscaledTime - Mathf.Max(0f, Delay);
+            enteredAt = Time.unscaledTime;
             contentPosition = Shop.ProductContent.anchoredPosition;
         }
 
@@ -102,7 +102,7 @@ namespace Fishing.Shop
             if ((content - contentPosition).sqrMagnitude > 0.01f)
             {
                 contentPosition = content;
-                enteredAt = Time.unscaledTime - Mathf.Max(0f, Delay);
+                enteredAt = Time.unscaledTime;
                 Popup.gameObject.SetActive(false);
             }
             if (Time.unscaledTime - enteredAt < Delay) return;
