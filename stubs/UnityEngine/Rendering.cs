@@ -309,9 +309,3 @@ namespace UnityEngine.TextCore
         public GlyphMetrics metrics { get; set; }
     }
 }
-
-namespace UnityEngine.Audio
-{
-    // The game imports this namespace and uses nothing from it.
-    internal static class AudioNamespace { }
-}

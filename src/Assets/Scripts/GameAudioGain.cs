@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Audio;
 
 /// <summary>把所在 AudioSource 的输出乘以玩家设置的音乐或音效增益。</summary>
 [RequireComponent(typeof(AudioSource)), DisallowMultipleComponent,

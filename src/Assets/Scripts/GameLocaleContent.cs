@@ -116,7 +116,7 @@ public static class GamePreferences
  public static void PublishAudio(){if(data==null)return;AudioListener.volume=data.Master;MusicGain=data.Music;EffectsGain=data.Effects;}
  public static void Save(){PublishAudio();System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PathName));string temporaryPath=PathName+".tmp";System.IO.File.WriteAllText(temporaryPath,JsonUtility.ToJson(Current,true));GameSaveFiles.Commit(temporaryPath,PathName,PathName+".bak");}
  public static void SetLanguage(string language){Current.Language=language=="en"?"en":"zh";Save();GameLocale.RefreshAll();}
- public static void Reload(){data=null;var ignore=Current;}
+ public static void Reload(){data=null;_=Current;}
  public static volatile float MusicGain=0.7f,EffectsGain=1f;
 }
 public static class GameSaveFiles
