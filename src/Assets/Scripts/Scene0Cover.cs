@@ -53,10 +53,10 @@ public sealed class Scene0Cover : MonoBehaviour
         {
             int slot = i;
             var ledger = GameSaveProfiles.Summary(slot);
-            bool exists = ledger == null && GameSaveProfiles.Exists(slot);
-            string detail = ledger != null ? GamePreferences.Text("第 " + ledger.Day + " 天   金币 " + ledger.Coins, "Day " + ledger.Day + "   Coins " + ledger.Coins) : exists ? GamePreferences.Text("无法读取，文件已保留", "Unreadable — files preserved") : GamePreferences.Text("空存档 · 开始新旅程", "Empty · Start a new voyage");
+            bool unreadable = ledger == null && GameSaveProfiles.Exists(slot);
+            string detail = ledger != null ? GamePreferences.Text("第 " + ledger.Day + " 天   金币 " + ledger.Coins, "Day " + ledger.Day + "   Coins " + ledger.Coins) : unreadable ? GamePreferences.Text("无法读取，文件已保留", "Unreadable — files preserved") : GamePreferences.Text("空存档 · 开始新旅程", "Empty · Start a new voyage");
             Button button = GameMenuUI.Button(panel, "Slot" + i, GamePreferences.Text("存档 ", "Save ") + i + "\n" + detail, Settings, new Vector2(0, 155 - (i - 1) * 157), new Vector2(700, 127));
-            button.interactable = !exists;
+            button.interactable = !unreadable;
             button.onClick.AddListener(() => { if (GameSaveProfiles.Select(slot, out string message)) { RefreshSelection(); slots.SetActive(false); } else SelectedSaveText.text = message; });
         }
         GameMenuUI.Button(panel, "Back", GamePreferences.Text("返回", "Back"), Settings, new Vector2(0, -290), new Vector2(300, 62)).onClick.AddListener(() => slots.SetActive(false));
