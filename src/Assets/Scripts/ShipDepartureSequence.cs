@@ -5,20 +5,20 @@ using UnityEngine;
 public sealed class ShipDepartureSequence : MonoBehaviour
 {
     public enum DepartureState { Waiting, Boarding, Departing }
-    [HeaderAttribute("动画与特效")][SerializeField] private Transform boatVisual;
+    [Header("动画与特效")][SerializeField] private Transform boatVisual;
     [SerializeField] private Animator shakeAnimator, boardingSplashAnimator, boatSplashAnimator, forwardSplashAnimator, propellerAnimator;
     [SerializeField] private AnimationClip shakeClip, boardingSplashClip, boatSplashClip;
     [SerializeField] private ParticleSystem propellerParticles;
-    [HeaderAttribute("出发参数")][SerializeField, Min(0f)] private float departureDelay = 1f;
+    [Header("出发参数")][SerializeField, Min(0f)] private float departureDelay = 1f;
     [SerializeField, Min(.01f)] private float acceleration = .35f, maximumSpeed = 2.5f;
 
-    [RangeAttribute(0f, 1f)]
+    [Range(0f, 1f)]
     public float EngineMaximumVolume = .6f;
-    [MinAttribute(0f)]
+    [Min(0f)]
     public float EngineVolumeSmoothTime = .5f;
-    [MinAttribute(.01f)]
+    [Min(.01f)]
     public float EngineOffscreenFadeSeconds = 2f;
-    [HeaderAttribute("行驶音效")]
+    [Header("行驶音效")]
     public AudioSource EngineSource;
     private Rigidbody2D body;
     private SpriteRenderer boardingSplashRenderer, boatRenderer;

@@ -12,26 +12,26 @@ public sealed class ShipWaveFollower2D : MonoBehaviour
 {
     public bool IsStreamingActive { get; private set; } = true;
 
-    [HeaderAttribute("海面同源参数")]
-    [TooltipAttribute("绑定前景 WaveSurfaceController。绑定时以下六项每个物理帧从海面同步，请在海面组件上调参。")]
+    [Header("海面同源参数")]
+    [Tooltip("绑定前景 WaveSurfaceController。绑定时以下六项每个物理帧从海面同步，请在海面组件上调参。")]
     public WaveSurfaceController Surface;
 
-    [MinAttribute(0f)] public float WaveAmplitude = 0.18f;
-    [MinAttribute(0.0001f)] public float WaveFrequency = 0.06f;
+    [Min(0f)] public float WaveAmplitude = 0.18f;
+    [Min(0.0001f)] public float WaveFrequency = 0.06f;
     public float WaveSpeed = 0.8f;
-    [MinAttribute(0f)] public float NoiseAmplitude = 0.03f;
-    [MinAttribute(0.0001f)] public float NoiseScale = 0.2f;
+    [Min(0f)] public float NoiseAmplitude = 0.03f;
+    [Min(0.0001f)] public float NoiseScale = 0.2f;
     public float NoiseSpeed = 0.3f;
 
-    [HeaderAttribute("水线、倾斜与阻尼")]
-    [TooltipAttribute("零波动时船体枢轴的世界 Y（水线高度加吃水偏移）。场景配置会保留当前船高，不读取网格。")]
+    [Header("水线、倾斜与阻尼")]
+    [Tooltip("零波动时船体枢轴的世界 Y（水线高度加吃水偏移）。场景配置会保留当前船高，不读取网格。")]
     public float BaseHeight;
-    [MinAttribute(0f)] public float TiltScale = 0.35f;
-    [TooltipAttribute("SmoothDamp 的平滑时间（秒）；0 = 不平滑，严格跟随。大于 0 会有柔和的跟随延迟。")]
-    [MinAttribute(0f)] public float Damping = 0.1f;
-    [TooltipAttribute("船头与船尾采样点间距，世界单位；与船体缩放无关。")]
-    [MinAttribute(0.01f)] public float SampleDistance = 4f;
-    [MinAttribute(0f)] public float MaxTilt = 6f;
+    [Min(0f)] public float TiltScale = 0.35f;
+    [Tooltip("SmoothDamp 的平滑时间（秒）；0 = 不平滑，严格跟随。大于 0 会有柔和的跟随延迟。")]
+    [Min(0f)] public float Damping = 0.1f;
+    [Tooltip("船头与船尾采样点间距，世界单位；与船体缩放无关。")]
+    [Min(0.01f)] public float SampleDistance = 4f;
+    [Min(0f)] public float MaxTilt = 6f;
 
     public float TargetHeight { get; private set; }
     public float TargetTilt { get; private set; }
@@ -101,7 +101,7 @@ public sealed class ShipWaveFollower2D : MonoBehaviour
         float heightAtNext = SampleHeight(baseline.x + safeSampleDistance * 0.5f, time);
         // 沿运动方向（+X）的倾斜：atan2(Δheight, Δx)，乘以 360/(2π) ≈ 57.2958° 将弧度转换为角度
         TargetTilt = Mathf.Clamp(
-            Mathf.Atan2(heightAtNext - heightAtPrev, safeSampleDistance) * 57.2957795f * TiltScale,
+            Mathf.Atan2(heightAtNext - heightAtPrev, safeSampleDistance) * Mathf.Rad2Deg * TiltScale,
             -MaxTilt, MaxTilt);
 
         if (Damping <= 0f)

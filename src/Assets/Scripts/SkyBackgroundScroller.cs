@@ -4,8 +4,8 @@ using UnityEngine;
 [RequireComponent(typeof(SpriteRenderer))]
 public sealed class SkyBackgroundScroller : MonoBehaviour
 {
-    [MinAttribute(0f)]
-    [TooltipAttribute("天空向右滚动的速度，单位：世界单位/秒。设为 0 可暂停。")]
+    [Min(0f)]
+    [Tooltip("天空向右滚动的速度，单位：世界单位/秒。设为 0 可暂停。")]
     public float scrollSpeed = 0.2f;
 
     private SpriteRenderer sourceRenderer;

@@ -23,23 +23,23 @@ public sealed class SurfaceBackdropLayer : MonoBehaviour
         IsStreamingActive = active;
         if (active) ApplyLayout();
     }
-    [TooltipAttribute("世界单位/秒；正数向右，负数向左。")]
+    [Tooltip("世界单位/秒；正数向右，负数向左。")]
     public float scrollSpeed = 0.1f;
 
     public Camera TargetCamera;
-    [TooltipAttribute("开启：按相机自动布局。关闭：不再改写 Transform，可在 Scene 窗口自由拖动、缩放和旋转。")]
+    [Tooltip("开启：按相机自动布局。关闭：不再改写 Transform，可在 Scene 窗口自由拖动、缩放和旋转。")]
     public bool AutoFitViewport = true;
-    [TooltipAttribute("原地图横向覆盖边界；相机超出时自动延伸，而不是留下空白。")]
+    [Tooltip("原地图横向覆盖边界；相机超出时自动延伸，而不是留下空白。")]
     public float WorldLeft = -110f, WorldRight = 110f;
     public float BottomY = 82f;
-    [MinAttribute(0.1f)] public float LayerHeight = 32f;
-    [MinAttribute(0.1f)]
+    [Min(0.1f)] public float LayerHeight = 32f;
+    [Min(0.1f)]
     public float TileWorldWidth = 64f;
 
-    [TooltipAttribute("手动摆放时的横向纹理起始相位；切换时自动保留当前画面，移动物体会连同山景一起移动。")]
+    [Tooltip("手动摆放时的横向纹理起始相位；切换时自动保留当前画面，移动物体会连同山景一起移动。")]
     public float ManualHorizontalPhase;
-    [MinAttribute(0f)] public float CameraPadding = 1f;
-    [TooltipAttribute("此世界 X 对齐纹理中部；调整覆盖宽度不会导致画面跳动。")]
+    [Min(0f)] public float CameraPadding = 1f;
+    [Tooltip("此世界 X 对齐纹理中部；调整覆盖宽度不会导致画面跳动。")]
     public float ReferenceX;
     public bool CoverCameraTop;
 

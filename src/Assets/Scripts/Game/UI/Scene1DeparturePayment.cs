@@ -100,9 +100,9 @@ public sealed class Scene1DeparturePayment : MonoBehaviour
         if (BankruptcyScreen.IsActive || !isActiveAndEnabled || ledger == null || Boarding == null || !Boarding.CanReachBoardingPoint || GameSceneFlow.IsLoading) return;
         if (CannotAffordDeparture) { BankruptcyScreen.Show(Message != null ? Message.font : null); return; }
         UIAudioPlayer.PlayClick();
-        if (ledger.State.Traded) { if (ledger.Busy) failure = "请先完成未结算的交易。"; else { string switchFailure; failure = GameSceneFlow.TryLoad("Assets/Scenes/scene4.unity", out switchFailure) ? null : switchFailure; } RefreshPayment(); return; }
-        int before = ledger.Coins; string paymentFailure;
-        if (!ledger.PayDeparture(BaseFee, CarriedSpecialItems, out paymentFailure)) failure = paymentFailure;
+        if (ledger.State.Traded) { if (ledger.Busy) failure = "请先完成未结算的交易。"; else failure = GameSceneFlow.TryLoad(GameSceneFlow.ShopScene, out string switchFailure) ? null : switchFailure; RefreshPayment(); return; }
+        int before = ledger.Coins;
+        if (!ledger.PayDeparture(BaseFee, CarriedSpecialItems, out string paymentFailure)) failure = paymentFailure;
         else { failure = null; if (ledger.Coins != before) PersistentWallet.Active?.ShowBalance(ledger, true); }
         RefreshPayment(); if (Backpack.BackpackRoot.activeInHierarchy) Backpack.BackpackView.Refresh();
     }
