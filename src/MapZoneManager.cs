@@ -68,8 +68,8 @@ using UnityEngine.SceneManagement;
         transform.SetParent(null); transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity); transform.localScale = Vector3.one;
         DontDestroyOnLoad(gameObject);
         SceneManager.sceneUnloaded += OnSceneUnloaded;
-        var scene = ResolveDefinitions(this);
-        Configure(scene, TargetCamera, ownerScene);
+        var definitions = ResolveDefinitions(this);
+        Configure(definitions, TargetCamera, ownerScene);
     }
     private MapZone[] ResolveDefinitions(MapZoneManager configuration) {
         var layout = configuration.EditableLayout; if (layout == null) return configuration.ZonePrefabs;

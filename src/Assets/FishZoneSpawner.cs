@@ -52,13 +52,13 @@ public sealed class FishZoneSpawner : MonoBehaviour
     [Header("Level layers and water clearance")]
     public bool UseLevelLayers;
     [Header("Species profiles")]
-    public FishZoneSpawner.FishProfile[] FishProfiles = new FishZoneSpawner.FishProfile[] {
-        new FishZoneSpawner.FishProfile { SpeciesName = "Atlantic Cod", Shape = Fish.FishShape.Triangle, Color = new Color(0.68f, 0.78f, 0.61f), VisualSize = 2.5f, SwimSpeed = 1.25f },
-        new FishZoneSpawner.FishProfile { SpeciesName = "Atlantic Herring", Shape = Fish.FishShape.Square, Color = new Color(0.58f, 0.78f, 0.86f), VisualSize = 2.5f, SwimSpeed = 2.0f },
-        new FishZoneSpawner.FishProfile { SpeciesName = "Haddock", Shape = Fish.FishShape.Triangle, Color = new Color(0.83f, 0.72f, 0.58f), VisualSize = 2.5f, SwimSpeed = 1.55f },
-        new FishZoneSpawner.FishProfile { SpeciesName = "Pollock", Shape = Fish.FishShape.Square, Color = new Color(0.73f, 0.79f, 0.46f), VisualSize = 2.5f, SwimSpeed = 1.8f },
-        new FishZoneSpawner.FishProfile { SpeciesName = "Rainbow Trout", Shape = Fish.FishShape.Triangle, Color = new Color(0.88f, 0.56f, 0.48f), VisualSize = 2.5f, SwimSpeed = 1.9f },
-        new FishZoneSpawner.FishProfile { SpeciesName = "Arctic Char", Shape = Fish.FishShape.Square, Color = new Color(0.86f, 0.55f, 0.62f), VisualSize = 2.5f, SwimSpeed = 1.6f }
+    public FishProfile[] FishProfiles = new FishProfile[] {
+        new FishProfile { SpeciesName = "Atlantic Cod", Shape = Fish.FishShape.Triangle, Color = new Color(0.68f, 0.78f, 0.61f), VisualSize = 2.5f, SwimSpeed = 1.25f },
+        new FishProfile { SpeciesName = "Atlantic Herring", Shape = Fish.FishShape.Square, Color = new Color(0.58f, 0.78f, 0.86f), VisualSize = 2.5f, SwimSpeed = 2.0f },
+        new FishProfile { SpeciesName = "Haddock", Shape = Fish.FishShape.Triangle, Color = new Color(0.83f, 0.72f, 0.58f), VisualSize = 2.5f, SwimSpeed = 1.55f },
+        new FishProfile { SpeciesName = "Pollock", Shape = Fish.FishShape.Square, Color = new Color(0.73f, 0.79f, 0.46f), VisualSize = 2.5f, SwimSpeed = 1.8f },
+        new FishProfile { SpeciesName = "Rainbow Trout", Shape = Fish.FishShape.Triangle, Color = new Color(0.88f, 0.56f, 0.48f), VisualSize = 2.5f, SwimSpeed = 1.9f },
+        new FishProfile { SpeciesName = "Arctic Char", Shape = Fish.FishShape.Square, Color = new Color(0.86f, 0.55f, 0.62f), VisualSize = 2.5f, SwimSpeed = 1.6f }
     };
     public FishingEquipment Equipment;
 
@@ -294,13 +294,12 @@ public sealed class FishZoneSpawner : MonoBehaviour
         Rect tier = GetTierBounds(GetZoneTier(zone), map);
         tier.yMax = Mathf.Min(tier.yMax, MaximumFishRootY);
         // Spawn inside the fish root's collision/centre rectangle.
-        Rect rect = tier;
         float collisionMargin = fish.CollisionRadius;
         Rect root = Rect.MinMaxRect(
             zone.xMin + collisionMargin,
-            rect.yMin + collisionMargin,
+            tier.yMin + collisionMargin,
             zone.xMax - collisionMargin,
-            rect.yMax - collisionMargin);
+            tier.yMax - collisionMargin);
         bool accepted = false;
         Vector2 position = default;
         if (root.width > 0f && root.height > 0f)
@@ -335,10 +334,10 @@ public sealed class FishZoneSpawner : MonoBehaviour
         fish.OnFishHooked += HandleHooked;
         fish.OnFishCaught += HandleCaught;
         fish.OnFishReset += HandleReset;
-        fish.Spawn(position, rect, pool);
+        fish.Spawn(position, tier, pool);
         activeFish.Add(fish);
         fish.SetTravelDirection(heading);
-        fish.Behaviour?.AssignSchool(++nextSchoolId, position, rect);
+        fish.Behaviour?.AssignSchool(++nextSchoolId, position, tier);
         birthZones[fish] = zone.ZoneID;
         RefreshFishLoading(fish);
         return fish;
@@ -728,7 +727,7 @@ public sealed class FishZoneSpawner : MonoBehaviour
     /// <summary>Returns a comfortable cruise point and avoids inter-fish overlap.</summary>
     public Vector2 GetSchoolTarget(Fish fish)
     {
-        FishSpeciesDefinition profile = fish.Definition;
+        FishSpeciesDefinition species = fish.Definition;
         Rect bounds = fish.PatrolBounds;
         Rect habitat = fish.Behaviour != null && fish.Behaviour.HabitatBounds.width > 0f
             ? fish.Behaviour.HabitatBounds
@@ -738,10 +737,10 @@ public sealed class FishZoneSpawner : MonoBehaviour
             : fish.PatrolPosition.y;
         Vector2 target = new Vector2(
             fish.PatrolPosition.x + fish.HorizontalTravelDirection *
-                Mathf.Max(2f, profile != null ? profile.SchoolRadius : 2f),
+                Mathf.Max(2f, species != null ? species.SchoolRadius : 2f),
             travelY);
 
-        if (profile == null || fish.Behaviour == null ||
+        if (species == null || fish.Behaviour == null ||
             !schools.TryGetValue(fish.Behaviour.SchoolGroupId, out List<Fish> group) ||
             group.Count < 2)
             return target;
@@ -750,14 +749,14 @@ public sealed class FishZoneSpawner : MonoBehaviour
         {
             if (other == fish || !other.IsSpawned ||
                 other.State != Fish.FishState.Idle ||
-                other.Definition != profile || other.Behaviour == null ||
+                other.Definition != species || other.Behaviour == null ||
                 fish.Behaviour == null ||
                 other.Behaviour.SchoolGroupId != fish.Behaviour.SchoolGroupId)
                 continue;
             Vector2 delta = fish.PatrolPosition - other.PatrolPosition;
             float distance = delta.magnitude;
             float minimumDistance = Mathf.Max(
-                profile.SeparationDistance,
+                species.SeparationDistance,
                 fish.EstimatedVisualRadius() + other.EstimatedVisualRadius() +
                     schoolSpacingPadding);
             if (distance >= minimumDistance)
@@ -873,11 +872,11 @@ public sealed class FishZoneSpawner : MonoBehaviour
     {
         if (callbacks == null)
             return;
-        foreach (Delegate handler in callbacks.GetInvocationList())
+        foreach (Action<Fish> handler in callbacks.GetInvocationList())
         {
             try
             {
-                ((Action<Fish>)handler)(fish);
+                handler(fish);
             }
             catch (Exception error)
             {

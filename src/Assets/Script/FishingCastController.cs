@@ -831,8 +831,8 @@ public sealed class FishingCastController : MonoBehaviour
         UnderwaterMoveInput = Vector2.zero; RestoreAnimatorSpeed();
         AcquireMovementLock();
         RecallStarted?.Invoke();
-        FishHookSensor attachedFish = Hook.GetComponent<FishHookSensor>();
-        if (attachedFish != null && attachedFish.CurrentFish != null) attachedFish.CurrentFish.CancelHook();
+        FishHookSensor fishSensor = Hook.GetComponent<FishHookSensor>();
+        if (fishSensor != null && fishSensor.CurrentFish != null) fishSensor.CurrentFish.CancelHook();
         SetFishPull(null, Vector2.zero); QteInputLocked = true;
         if (WaterBoundary != null) WaterBoundary.Disarm();
 

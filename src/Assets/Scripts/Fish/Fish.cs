@@ -39,10 +39,10 @@ public sealed class Fish : MonoBehaviour
     [SerializeField][HideInInspector] private float qteFailEscapeMultiplier = 3f;
     [Min(0f)] public float RehookDelay = 1f;
     [Range(0f, 2f)] public float WaveStrength = 0.6f;
-    [HeaderAttribute("Shared ocean snapshot")]
+    [Header("Shared ocean snapshot")]
     public WaveSurfaceController WaveSurface;
 
-    [HeaderAttribute("Existing fishing hook")]
+    [Header("Existing fishing hook")]
     [Tooltip("Extra world-space contact radius beyond the visible fish size.")]
     [Min(0f)] public float HookDetectionRadius = 0.15f;
     [Min(0f)] public float HookPollInterval = 0.02f;
@@ -170,9 +170,7 @@ public sealed class Fish : MonoBehaviour
             if (destroyAfterCameraExit)
             {
                 // Deep escape: every fish accelerates downward straight through layer channels.
-                Vector2 descend = Vector2.down;
-                descend.y = Mathf.Min(-0.35f, descend.y);
-                direction = descend.normalized;
+                direction = Vector2.down;
                 Vector2 fall = direction * Mathf.Max(12f, EscapeSpeed * escapeSpeedMultiplier) * dt;
                 patrolPosition += fall;
                 SetBodyPosition(patrolPosition);

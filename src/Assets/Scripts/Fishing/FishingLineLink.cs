@@ -250,8 +250,8 @@ public sealed class FishingLineLink : MonoBehaviour
                     var fromHook = nodes[i] - interpolatedAnchor;
                     if (fromHook.sqrMagnitude > ropeLength * ropeLength) nodes[i] = interpolatedAnchor + fromHook.normalized * ropeLength;
                     var backward = hookVelocity.sqrMagnitude > .01f ? -(Vector3)hookVelocity.normalized : Vector3.up;
-                    float promised = Vector3.Dot(nodes[i] - interpolatedAnchor, backward);
-                    if (promised < 0f) nodes[i] -= backward * promised;
+                    float behind = Vector3.Dot(nodes[i] - interpolatedAnchor, backward);
+                    if (behind < 0f) nodes[i] -= backward * behind;
                 }
             }
             simulationTime += h;
@@ -300,14 +300,14 @@ public sealed class FishingLineLink : MonoBehaviour
             anchorMotion = Vector3.zero;
         }
 
-        float lureAccelerationX = anchorMotion.x / iterations;
+        float lureShiftX = anchorMotion.x / iterations;
         for (int step = 0; step < iterations; step++)
         {
             simulationTime += fixedStep;
             for (int i = 1; i < nodes.Length - 1; i++)
             {
                 float heightFactor = Mathf.Sin(i / (float)(nodes.Length - 1) * Mathf.PI);
-                tetherOffsets[i] -= lureAccelerationX * TetherInertia * heightFactor;
+                tetherOffsets[i] -= lureShiftX * TetherInertia * heightFactor;
             }
 
             // Discrete wave equation for both left and right bounded motion, with clamped ends.

@@ -124,10 +124,10 @@ public sealed class HookCameraFollow2D : MonoBehaviour
         Vector2 boundingMultiplier = new(boundingFactorX, boundingFactorY);
         if (viewCamera.orthographic)
         {
-            float mode = (IsReturningToPlayer) ? homeSize
+            float requestedSize = (IsReturningToPlayer) ? homeSize
                     : (qteFocusOwner != null) ? qteFocusSize
                         : FollowSize;
-            float targetSize = Mathf.Max(0.01f, mode);
+            float targetSize = Mathf.Max(0.01f, requestedSize);
             float maxSizeForMap = Mathf.Infinity;
 
             if (bounded)
@@ -179,9 +179,9 @@ public sealed class HookCameraFollow2D : MonoBehaviour
         if (bounded)
         {
             Vector3 currentClamped = ClampViewportCenter(current, bounds, halfView, allowAboveMap);
-            bool startsTooHigh = SmoothMapBoundaryEntry
+            bool startsOutside = SmoothMapBoundaryEntry
                                  && (currentClamped - current).sqrMagnitude > 0.000001f;
-            if (!startsTooHigh)
+            if (!startsOutside)
             {
                 Vector3 nextClamped = ClampViewportCenter(next, bounds, halfView, allowAboveMap);
                 if (!Mathf.Approximately(nextClamped.x, next.x)) smoothVelocity.x = 0f;
