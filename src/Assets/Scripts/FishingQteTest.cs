@@ -308,10 +308,10 @@ public sealed class FishingQteTest : MonoBehaviour
         current.Mode = FishingQteSession.InputMode.HoldWAndMashArrows;
         current.EscapeThreshold = 0.3f;
         current.GuaranteedFailure = forceFailure;
-        Scene4EquipmentLoadoutPanel scenarioMeal = Scene4EquipmentLoadoutPanel.Active;
+        Scene4EquipmentLoadoutPanel loadout = Scene4EquipmentLoadoutPanel.Active;
         current.GuaranteedSuccess =
             !automaticCatchPending && !forceFailure &&
-            scenarioMeal != null && scenarioMeal.TryGuaranteeMeal(fish, LastPower);
+            loadout != null && loadout.TryGuaranteeMeal(fish, LastPower);
         if (!useEquipmentRules)
         {
             current.ChangeDirectionDuringRound = true;
@@ -382,9 +382,9 @@ public sealed class FishingQteTest : MonoBehaviour
 
     float MovementProbeDistance()
     {
-        float species = boundFish.Definition != null
+        float baseSpeed = boundFish.Definition != null
             ? boundFish.Definition.CruiseSpeed : boundFish.SwimSpeed;
-        return Mathf.Max(0.001f, species * CurrentSwimMultiplier * Time.fixedDeltaTime);
+        return Mathf.Max(0.001f, baseSpeed * CurrentSwimMultiplier * Time.fixedDeltaTime);
     }
 
     void ChooseSwimDirection()

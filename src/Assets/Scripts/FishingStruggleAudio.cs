@@ -1,14 +1,14 @@
 using System;
 using UnityEngine;
 
-[DefaultExecutionOrder(1700)]
-[DisallowMultipleComponent]
 /// <summary>
 /// 仅在 <see cref="FishingQteTest"/> 的狂暴阶段播放挣扎音。
 /// 原始挣扎音循环作底噪；按住 W 时播放咬钩音，并由两个独立音源
 /// 交替预约随机素材，彼此重叠 OverlapSeconds。
 /// 阶段剩余时间不足 PhaseFadeOutSeconds 时整体淡出；两套音频都用 dspTime 调度。
 /// </summary>
+[DefaultExecutionOrder(1700)]
+[DisallowMultipleComponent]
 public sealed class FishingStruggleAudio : MonoBehaviour
 {
     public FishingQteTest Qte;

@@ -160,10 +160,10 @@ public sealed class CaughtFishScrollView : MonoBehaviour,
         if (item == null) return false;
         item.GetWorldCorners(corners);
         // Include a small margin so the destination is comfortable to read.
-        float top = Scroll.viewport.InverseTransformPoint(corners[0]).y;
-        float bottom = Scroll.viewport.InverseTransformPoint(corners[2]).y;
-        return top >= Scroll.viewport.rect.yMin + 8f &&
-            bottom <= Scroll.viewport.rect.yMax - 8f;
+        float bottom = Scroll.viewport.InverseTransformPoint(corners[0]).y;
+        float top = Scroll.viewport.InverseTransformPoint(corners[2]).y;
+        return bottom >= Scroll.viewport.rect.yMin + 8f &&
+            top <= Scroll.viewport.rect.yMax - 8f;
     }
 
     void PlayFeedback(FishCard card)

@@ -112,10 +112,10 @@ public sealed class FishingEquipment : MonoBehaviour
         float bait = baitLevel;
         float skillLevel = Mathf.Lerp(0f, 14f, Mathf.Clamp01(proficiency / 100f));
         float rodPart = Mathf.Max(0f, w.Rod), baitPart = Mathf.Max(0f, w.Bait),
-              hookPart = Mathf.Max(0f, w.Proficiency);
-        float sum = rodPart + baitPart + hookPart;
+              skillPart = Mathf.Max(0f, w.Proficiency);
+        float sum = rodPart + baitPart + skillPart;
         if (sum <= .0001f) return (rod + bait + skillLevel) / 3f;
-        return (rod * rodPart + bait * baitPart + skillLevel * hookPart) / sum;
+        return (rod * rodPart + bait * baitPart + skillLevel * skillPart) / sum;
     }
 
     public static EncounterMode Classify(float power, int fishLevel)
