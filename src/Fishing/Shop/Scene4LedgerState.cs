@@ -11,8 +11,7 @@ namespace Fishing.Shop
         public int Coins;
         public int Maintenance;
         public int FormalBargains;
-        /// <summary>Last in-game day on which the departure fallback charged.
-        /// </summary>
+        /// <summary>The day on which the departure fee was last paid.</summary>
         public int DeparturePaidDay;
         public int DeparturePaidAmount;
         public int DepartureBaseFee;
@@ -49,7 +48,7 @@ namespace Fishing.Shop
     {
         public string Id;
         public int Count;
-        /// <summary>Local game day; zero is reserved for old saves.</summary>
+        /// <summary>The day on which these fish were caught.</summary>
         public int CaughtDay;
         public LedgerFishBatch(string id, int count, int day)
         { Id = id; Count = count; CaughtDay = day; }
@@ -60,38 +59,30 @@ namespace Fishing.Shop
     {
         public string Id;
         public int Seed, Percent, MarketValue, Target, Success, Failure;
-        /// <summary>The Wager screen has opened; it never opens twice.</summary>
+        /// <summary>The card game of this bargain has begun; it never begins twice.</summary>
         public bool Started;
-        /// <summary>Mechanism bonuses fixed at buy time: during a Trade they
-        /// layer onto the hand, and the same defeat threshold applies.</summary>
+        /// <summary>Mechanism-card bonuses fixed when the card game begins, so a saved bargain replays alike.</summary>
         public int FlatBonus, BustBonus, FourCardBonus;
         public bool SameRankBonus, SamePointDifferentSuitBonus, FaceBonus;
         public bool TigerBonus, LastStandBonus, InnerCalmBonus, PearlTreasureBonus;
-        /// <summary>Ring of Numbers: this Trade has four opening slots.</summary>
+        /// <summary>Once per bargain, one round may hold one more card.</summary>
         public bool ExtraHandSlot;
-        /// <summary>Card Case bonuses: enter as the opening hand, or be drawn at
-        /// the plan's exact rank once when this Trade begins.</summary>
+        /// <summary>Once per bargain, a card that would bust is taken back and the hand stands.</summary>
         public bool KeepInReserve;
+        /// <summary>Cards of PlannedRank (the first card's rank while it is -1) count double.</summary>
         public bool PlannedRankBonus;
         public int PlannedRank = -1;
 
         public List<LedgerItem> Fish = new List<LedgerItem>();
         public List<string> MechanismIds = new List<string>();
-        /// <summary>Card names in the cards as pulled, by screen slot, empty
-        /// for an unused one; the display shows what was pulled, never a
-        /// hand re-read from the cards still in play. A pending trade with
-        /// an empty list predates slot restoration or reports a failed
-        /// render; the player still has both of its actions.</summary>
+        /// <summary>Mechanism cards drawn for this trade, by slot; an empty entry is an unused slot.</summary>
         public List<string> Drawn = new List<string>();
-        /// <summary>Held kind index (0 none, 1 minus, 2 plus) per drawn slot,
-        /// alongside Drawn; both are fixed once drawn -- losing the costly
-        /// mechanisms switches them off, never clears their memory.</summary>
+        /// <summary>The slots of Drawn whose cards are equipped, at most five.</summary>
         public List<int> Equipped = new List<int>();
-        /// <summary>Pre-blind strategy only; absent means the fixed 21 rule.
-        /// </summary>
+        /// <summary>The hand's point limit in this bargain; 21 unless the point stage raised it.</summary>
         public int PointLimit = 21;
         public int MaxHandCards = 3;
-        /// <summary>Faded Lure's unmodified 1.5x scoring multiplier.</summary>
+        /// <summary>The product of the score-multiplier cards, fixed when the card game begins.</summary>
         public float ScoreMultiplier = 1f;
         public string Actions = "";
     }
@@ -105,8 +96,7 @@ namespace Fishing.Shop
         public int PointLimit;
         public bool Success;
         public int[] Cards = Array.Empty<int>();
-        /// <summary>0 records an interrupted older receipt; only a completed
-        /// lawful session can prove the player's last total.</summary>
+        /// <summary>The hand's point total when the card game settled; 0 for a direct sale.</summary>
         public int PointTotal;
     }
 }

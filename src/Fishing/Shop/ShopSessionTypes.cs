@@ -138,8 +138,8 @@ namespace Fishing.Shop
         {
             draft = null;
             if (HasTraded || PendingTrade != null) { reason = "今日交易已锁定"; return false; }
-            int phase = Array.IndexOf(new[] { 65, 75, 85, 110, 125, 140 }, quotePercent);
-            if (phase < 0) { reason = "请选择有效报价"; return false; }
+            int quoteIndex = Array.IndexOf(Scene4Ledger.Quotes, quotePercent);
+            if (quoteIndex < 0) { reason = "请选择有效报价"; return false; }
 
             var locked = new Dictionary<string, int>();
             decimal total = 0m;
@@ -157,11 +157,11 @@ namespace Fishing.Shop
             }
             if (locked.Count == 0 || total <= 0m) { reason = "请先选择要出售的渔获"; return false; }
             int target = 0;
-            if (phase >= 3)
+            if (quoteIndex >= 3)
             {
-                if (catalog.PreviewTargets == null || catalog.PreviewTargets.Length != 3 || catalog.PreviewTargets[phase - 3] <= 0)
+                if (catalog.PreviewTargets == null || catalog.PreviewTargets.Length != 3 || catalog.PreviewTargets[quoteIndex - 3] <= 0)
                 { reason = "该档报价尚未配置目标"; return false; }
-                target = catalog.PreviewTargets[phase - 3];
+                target = catalog.PreviewTargets[quoteIndex - 3];
             }
             draft = new TradeDraft(locked, total, quotePercent, target, 60);
             PendingTrade = draft;

@@ -19,7 +19,7 @@ public sealed class Scene3ArrivalSequence : MonoBehaviour
     [Range(0f, 1f)] public float EngineVolume = 0.6f;
     public string SailingShakeState = "Base Layer.SailingShake";
     [Min(0.01f)] public float SplashStopFadeSeconds = 0.25f;
-    public UnityEngine.Animator PlayerAnimator;
+    public Animator PlayerAnimator;
     public Animator PropellerAnimator;
     public Transform BoatVisual;
     public Transform CopiedScene1Ship;

@@ -78,7 +78,7 @@ namespace Fishing.Shop
             // The voyage scene may already be active when this panel is
             // created, so OnSceneLoaded cannot catch that first scene change.
             var current = SceneManager.GetActiveScene();
-            if (current.path == "Assets/Scenes/scene2_streaming.unity")
+            if (current.path == GameSceneFlow.FishingScene)
                 BeginVoyage(current);
         }
         private void OnDestroy()
@@ -87,7 +87,7 @@ namespace Fishing.Shop
         }
         private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            if (scene.path == "Assets/Scenes/scene2_streaming.unity") { BeginVoyage(scene); return; }
+            if (scene.path == GameSceneFlow.FishingScene) { BeginVoyage(scene); return; }
             DetachFishing(); RefreshSlots();
         }
         private void LateUpdate() { if (data == null) return; var ledger = ResolveLedger(); if (observedState != ledger.State) RefreshSlots(); if (qteLevelText != null) qteLevelText.text = $"QTE 等级 {QteLevel:0.0}"; }
@@ -124,9 +124,9 @@ namespace Fishing.Shop
             tooltipRect.sizeDelta = new Vector2(400,250);
             var tooltipBackground = tooltip.AddComponent<Image>(); tooltipBackground.sprite = PanelSprite; tooltipBackground.type = Image.Type.Sliced; tooltipBackground.raycastTarget = false;
             tooltip.SetActive(false);
-            var icon2 = Child(tooltip.transform, "Icon");
-            Rect((RectTransform)icon2.transform, new Vector2(35,-36), new Vector2(70,70));
-            tooltipIcon = icon2.AddComponent<Image>(); tooltipIcon.preserveAspect = true; tooltipIcon.raycastTarget = false;
+            var iconObject = Child(tooltip.transform, "Icon");
+            Rect((RectTransform)iconObject.transform, new Vector2(35,-36), new Vector2(70,70));
+            tooltipIcon = iconObject.AddComponent<Image>(); tooltipIcon.preserveAspect = true; tooltipIcon.raycastTarget = false;
             tooltipTitle = Text(tooltip.transform, "Name", "", 21, new Vector2(160,-25), new Vector2(235,32));
             tooltipTier = Text(tooltip.transform, "Level", "", 17, new Vector2(160,-55), new Vector2(235,28));
             tooltipDescription = Text(tooltip.transform, "Description", "", 15, new Vector2(170,-111), new Vector2(300,75));
@@ -198,17 +198,17 @@ namespace Fishing.Shop
         internal void HideTooltip() { if (tooltipRect != null) tooltipRect.gameObject.SetActive(false); }
         public static bool TryDrop(string id, Vector2 screen, Camera camera)
         {
-            var panel = Active; var voyage = Scene4PlayableShop.Active;
-            if (panel == null || voyage == null || !voyage.Selling || voyage.Session == null || panel.panelRect == null) return false;
+            var panel = Active; var shop = Scene4PlayableShop.Active;
+            if (panel == null || shop == null || !shop.Selling || shop.Session == null || panel.panelRect == null) return false;
             if (!RectTransformUtility.RectangleContainsScreenPoint(panel.panelRect, screen,
                 panel.canvas != null && panel.canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : camera)) return false;
-            if ((panel.Catalog != null ? panel.Catalog.FindProduct(id) : null) == null || voyage.Session.OwnedCount(id) <= 0) return false;
-            if (!panel.TryEquipItem(voyage.Session, id, voyage.LoadoutQuantity(id), out string reason))
+            if ((panel.Catalog != null ? panel.Catalog.FindProduct(id) : null) == null || shop.Session.OwnedCount(id) <= 0) return false;
+            if (!panel.TryEquipItem(shop.Session, id, shop.LoadoutQuantity(id), out string reason))
             {
-                voyage.SendMessage("Status", reason, SendMessageOptions.DontRequireReceiver);
+                shop.SendMessage("Status", reason, SendMessageOptions.DontRequireReceiver);
                 return false;
             }
-            voyage.Refresh();
+            shop.Refresh();
             // A committed successful drop is a real inventory action; make it
             // audible so it is distinguishable from a rejected target.
             UIAudioPlayer.PlayClick();
@@ -276,18 +276,18 @@ namespace Fishing.Shop
         }
         private void ApplyToFishingScene(Scene4Ledger ledger)
         {
-            var voyage = fishingEquipment; if (voyage == null || Catalog == null) return;
+            if (fishingEquipment == null || Catalog == null) return;
             var rod = ledger.OwnedCount(data.Rod) > 0 ? Catalog.FindProduct(data.Rod) : null;
-            if (rod != null && rod.Stats != null) voyage.RodLevel = rod.Stats.PowerLevel; else voyage.RodLevel = 0f;
+            if (rod != null && rod.Stats != null) fishingEquipment.RodLevel = rod.Stats.PowerLevel; else fishingEquipment.RodLevel = 0f;
             var line = ledger.OwnedCount(data.Line) > 0 ? Catalog.FindProduct(data.Line) : null;
-            voyage.LineLength = line?.Stats?.LineLength ?? 0;
-            voyage.LineLevel = line != null ? line.Tier : 0;
+            fishingEquipment.LineLength = line?.Stats?.LineLength ?? 0;
+            fishingEquipment.LineLevel = line != null ? line.Tier : 0;
             var hook = ledger.OwnedCount(data.Hook) > 0 ? Catalog.FindProduct(data.Hook) : null;
-            voyage.HookTapGainBonus = hook != null && hook.Stats != null ? hook.Stats.TapGainPercent / 100f : 0f;
-            voyage.HookMistakeReduction = hook != null && hook.Stats != null ? hook.Stats.MistakeReductionPercent / 100f : 0f;
-            voyage.HookLevel = hook != null ? hook.Tier : 0;
+            fishingEquipment.HookTapGainBonus = hook != null && hook.Stats != null ? hook.Stats.TapGainPercent / 100f : 0f;
+            fishingEquipment.HookMistakeReduction = hook != null && hook.Stats != null ? hook.Stats.MistakeReductionPercent / 100f : 0f;
+            fishingEquipment.HookLevel = hook != null ? hook.Tier : 0;
             var special = ledger.OwnedCount(data.Special) > 0 ? Catalog.FindProduct(data.Special) : null;
-            voyage.RushDurationMultiplier = special?.IconFamily=="strong_arm" ? 1f-Mathf.Clamp(special.Stats?.RushTimeReductionPercent??0,0,90)/100f : 1f;
+            fishingEquipment.RushDurationMultiplier = special?.IconFamily=="strong_arm" ? 1f-Mathf.Clamp(special.Stats?.RushTimeReductionPercent??0,0,90)/100f : 1f;
             var bait = ledger.State.EquippedBaitCount > 0 ? Catalog.FindProduct(ledger.State.EquippedBaitId) : null;
             if (bait != null && bait.Stats != null && baitTemplate != null)
             {
@@ -297,9 +297,9 @@ namespace Fishing.Shop
                     runtimeBait = Instantiate(baitTemplate); runtimeBait.name = baitTemplate.name + " (Loadout)"; appliedBaitId = bait.Id;
                 }
                 runtimeBait.Level = bait.Stats.PowerLevel;
-                voyage.Bait = runtimeBait; voyage.BaitAvailable = true;
+                fishingEquipment.Bait = runtimeBait; fishingEquipment.BaitAvailable = true;
             }
-            else { voyage.Bait = null; voyage.BaitAvailable = false; }
+            else { fishingEquipment.Bait = null; fishingEquipment.BaitAvailable = false; }
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Fishing.Shop
         private int gridPage;
         private int quoteIndex = 4;
         private int productIndex = -1;
-        private readonly int[] quotes = { 65, 75, 85, 110, 125, 140 };
+        private readonly int[] quotes = Scene4Ledger.Quotes;
         private Draw21Session bargaining;
         private TradeDraft bargainDraft;
         private TradeReceipt lastReceipt;
