@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 namespace Fishing.Shop
 {
-    /// <summary>One product's disposable bounce plus its paused non-physics hover result.</summary>
+    /// <summary>A product card's hover bounce and shadow, and its tint while selected.</summary>
     [DisallowMultipleComponent]
     public sealed class Scene4ProductFeedback : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {

@@ -111,7 +111,7 @@ namespace Fishing.Shop
             Wire(ModalConfirm,()=>{var a=confirmAction;confirmAction=null;ModalPanel.SetActive(false);if(a!=null)DoOnce(a);});
             Wire(NextDay,()=>
             {
-                if(this.gameObject.scene.path!="Assets/Scenes/scene4.unity")return;
+                if(gameObject.scene.path!=GameSceneFlow.ShopScene)return;
                 if(Session.Busy){Status("还有一笔未完成的议价，请先完成这笔交易再结束今天。");RenderBoard();return;}
                 string suffix=Session.State.Traded?"":"今天尚未出售鱼获，本次不产生售鱼收入。\n"+(Session.StorageDays>0?"剩余鱼获按水箱保鲜期限保存，到期清理。\n":"没有水箱，剩余鱼获进入下一天时会清空。\n");
                 Confirm("结束今天？\n"+suffix+"保存进度并进入下一天，返回港口准备出海。",()=>AdvanceToNextTradingDay(true));
@@ -127,8 +127,8 @@ namespace Fishing.Shop
 
         public bool AdvanceToNextTradingDay(bool allowWithoutSale=false)
         {
-            if(this.gameObject.scene.path!="Assets/Scenes/scene4.unity"||Session==null||IsSettlementPlaying||GameSceneFlow.IsLoading)return false;
-            if(!GameSceneFlow.CanLoad("Assets/Scenes/SampleScene.unity",out string blocked)){Status(blocked);return false;}
+            if(gameObject.scene.path!=GameSceneFlow.ShopScene||Session==null||IsSettlementPlaying||GameSceneFlow.IsLoading)return false;
+            if(!GameSceneFlow.CanLoad(GameSceneFlow.HarbourScene,out string blocked)){Status(blocked);return false;}
             if(!nextDayCommitted)
             {
                 if(!Session.NextTradingDay(out string error,allowWithoutSale)){Status(error);return false;}
@@ -136,7 +136,7 @@ namespace Fishing.Shop
                 fishSelection.Clear();
                 CounterDisplay?.ClearAll();
             }
-            if(!GameSceneFlow.TryLoad("Assets/Scenes/SampleScene.unity",out string loadError))
+            if(!GameSceneFlow.TryLoad(GameSceneFlow.HarbourScene,out string loadError))
             {
                 Status(loadError);
                 return false;
@@ -231,7 +231,7 @@ namespace Fishing.Shop
             entries=Entries();if(!entries.Any(e=>e.Id==selectedId)){selectedId=entries.FirstOrDefault()?.Id;hasProductSelection=false;quantity=1;}
             RenderProducts();RenderDetail();RenderCart();
             Scene4PlayableUI.Label(NextDay,"结束今天");
-            NextDay.gameObject.SetActive(this.gameObject.scene.path=="Assets/Scenes/scene4.unity");
+            NextDay.gameObject.SetActive(gameObject.scene.path==GameSceneFlow.ShopScene);
             NextDay.interactable=!IsSettlementPlaying&&!GameSceneFlow.IsLoading;
             SelectAll.gameObject.SetActive(Selling&&Category==0);ClearSelection.gameObject.SetActive(Selling&&Category==0);RenderMarket();
         }
@@ -255,10 +255,10 @@ namespace Fishing.Shop
                 var feedback=button.gameObject.AddComponent<Scene4ProductFeedback>();feedback.Configure(artwork,animator,shadow);
                 productViews.Add(entry.Id,feedback);
                 if(entry.Icon!=null)Scene4PlayableUI.Art(artwork.transform,"ItemSprite",entry.Icon,22-7,108-96,120,120).preserveAspect=true;
-                else{var glyph=Scene4PlayableUI.Rect(artwork.transform,"ItemGlyph",32,PlayingCardFanTotalAngle,86,104);var g=glyph.gameObject.AddComponent<ShopItemGlyph>();g.Kind=entry.Glyph;g.color=Scene4PlayableUI.Teal;g.raycastTarget=false;}
+                else{var glyph=Scene4PlayableUI.Rect(artwork.transform,"ItemGlyph",32,20,86,104);var g=glyph.gameObject.AddComponent<ShopItemGlyph>();g.Kind=entry.Glyph;g.color=Scene4PlayableUI.Teal;g.raycastTarget=false;}
                 Scene4PlayableUI.Text(artwork.transform,"Name",entry.Name,BodyFont,24,3,132,144,34,null,TextAlignmentOptions.Center);
-                Scene4PlayableUI.Art(artwork.transform,"PricePlaque",ItemPricePlaque!=null?ItemPricePlaque:RowPaper,8,PlayingCardVerticalOffset+156,134,34).type=Image.Type.Sliced;
-                Scene4PlayableUI.Text(artwork.transform,"Price",entry.Price.ToString(),DisplayFont,23,10,PlayingCardVerticalOffset+155,130,36,null,TextAlignmentOptions.Center);
+                Scene4PlayableUI.Art(artwork.transform,"PricePlaque",ItemPricePlaque!=null?ItemPricePlaque:RowPaper,8,190,134,34).type=Image.Type.Sliced;
+                Scene4PlayableUI.Text(artwork.transform,"Price",entry.Price.ToString(),DisplayFont,23,10,189,130,36,null,TextAlignmentOptions.Center);
                 if(entry.Tier>0) Scene4PlayableUI.Text(artwork.transform,"Level","Lv."+entry.Tier,DisplayFont,22,3,0,70,30,Scene4PlayableUI.Teal,TextAlignmentOptions.MidlineLeft);
                 if(ItemTooltip!=null)
                 {
@@ -652,10 +652,10 @@ namespace Fishing.Shop
         public static Vector2 PlayingCardPosition(int index,int count)
         {
             count=Mathf.Max(1,count);index=Mathf.Clamp(index,0,count-1);
-            float step=count<=1?0:Mathf.Min(PlayingCardMaxStep,816f/(count-1));
-            return new Vector2(Mathf.Max(0,(816-(count-1)*step)/2)+index*step,-PlayingCardVerticalOffset);
+            float step=count<=1?0:Mathf.Min(PlayingCardMaxStep,(PlayingCardLayoutWidth-PlayingCardWidth)/(count-1));
+            return new Vector2(Mathf.Max(0,(PlayingCardLayoutWidth-PlayingCardWidth-(count-1)*step)/2)+index*step,-PlayingCardVerticalOffset);
         }
-        public static Vector2 PlayingCardCenterPosition(int index,int count){return PlayingCardPosition(index,count)+new Vector2(PlayingCardWidth/2,-168);}
+        public static Vector2 PlayingCardCenterPosition(int index,int count){return PlayingCardPosition(index,count)+new Vector2(PlayingCardWidth/2,-PlayingCardHeight/2);}
         public static float PlayingCardRotation(int index,int count)
         {
             if(count<=1)return 0;float center=(count-1)*.5f;return -((index-center)/Mathf.Max(1,center))*(PlayingCardFanTotalAngle/2);

@@ -93,7 +93,7 @@ namespace Fishing.Shop
             float moveT = Mathf.Clamp01(elapsed / MoveSeconds);
             float eased = Mathf.SmoothStep(0f, 1f, moveT);
             FlyingCard.rectTransform.localPosition = Vector3.Lerp(start, end, eased) + Vector3.up * (Mathf.Sin(moveT * Mathf.PI) * 38f);
-            FlyingCard.rectTransform.sizeDelta = Vector2.Lerp(deckSize, new Vector2(224f, 336f), eased);
+            FlyingCard.rectTransform.sizeDelta = Vector2.Lerp(deckSize, new Vector2(Scene4PlayableShop.PlayingCardWidth, Scene4PlayableShop.PlayingCardHeight), eased);
             for (int i = 0; i < existing.Length; i++)
             {
                 if (existing[i] == null) continue;
